@@ -123,7 +123,7 @@ namespace BowsBeforeHoes.Managers
                 return;
 
             Object.Instantiate(SpecialArrows.MistFlare, point, Quaternion.identity);
-            ArrowTesting.Log(owner, $"Mist torch flare lit for {SpecialArrows.MistTtl:0} s");
+            ArrowTesting.Log(owner, $"Mist torch flare lit for {SpecialArrows.MistFlareLifetime:0} s");
         }
     }
 
@@ -132,7 +132,7 @@ namespace BowsBeforeHoes.Managers
         protected override void Trigger(Player owner, Collider collider, Vector3 point, bool water)
         {
             SpecialArrows.Spawn(SpecialArrows.TarSplash, owner, point, Quaternion.identity);
-            ArrowTesting.Log(owner, $"Tar splash: {ArrowTesting.InRange(owner, point, 4f)}");
+            ArrowTesting.Log(owner, $"Tar splash: {ArrowTesting.InRange(owner, point, 4f, true)}");
         }
     }
 

@@ -219,7 +219,7 @@ internal static class SpecialArrows {
     /// Spawn one of the AOE prefabs and set it up for the owner. Bow-scaled bursts use the
     /// bows skill.
     /// </summary>
-    internal static void Burst(GameObject prefab, Character owner, Vector3 point, bool bowScaled) {
+    internal static void Burst(GameObject prefab, Character owner, Vector3 point, bool bowScaled = false) {
         if (!prefab)
             return;
 

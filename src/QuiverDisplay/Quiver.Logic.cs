@@ -106,6 +106,45 @@ internal static class HumanoidGetAmmoItemPatch
     }
 }
 
+// Handles automatic ammo removal when using bows
+[HarmonyPatch(typeof(Attack), nameof(Attack.HaveAmmo))]
+internal static class AttackHaveAmmoPatch
+{
+    [UsedImplicitly]
+    private static void Postfix(Attack __instance, Humanoid character, ItemDrop.ItemData weapon, ref bool __result)
+    {
+        if (!character.IsPlayer()) return;
+        if (!Player.m_localPlayer) return;
+        if (string.IsNullOrEmpty(weapon.m_shared.m_ammoType)) return;
+
+        ItemDrop.ItemData? ammo = character.GetAmmoItem();
+        if (ammo != null && ammo.m_shared.m_ammoType != weapon.m_shared.m_ammoType)
+        {
+            ammo = character.GetInventory().GetAmmoItem(weapon.m_shared.m_ammoType);
+            if (ammo == null)
+            {
+                character.Message(MessageHud.MessageType.Center, "$msg_outof " + weapon.m_shared.m_ammoType);
+                __result = false;
+                return;
+            }
+        }
+
+        ammo ??= character.GetInventory().GetAmmoItem(weapon.m_shared.m_ammoType);
+        if (ammo == null)
+        {
+            character.Message(MessageHud.MessageType.Center, "$msg_outof " + weapon.m_shared.m_ammoType);
+            __result = false;
+            return;
+        }
+
+        Inventory? quiverBar = Player.m_localPlayer.GetQuiverBarInventory();
+        if (quiverBar == null) return;
+
+        // Check if there are equipped items in the quiver bar
+        if (quiverBar.m_inventory.Count(itemData => itemData.m_equipped) > 0) __result = true;
+    }
+}
+
 /// <summary>
 /// Treats quiver items as part of the local player's inventory for containment checks.
 /// </summary>

@@ -16,7 +16,7 @@ namespace BowsBeforeHoes.QuiverFunctionality
       // recaptured.
       if (BowsBeforeHoesPlugin.BaseFov != 0f) return;
 
-      BowsBeforeHoesPlugin.BaseFov = (double)__instance.m_fov;
+      BowsBeforeHoesPlugin.BaseFov = __instance.m_fov;
     }
   }
 

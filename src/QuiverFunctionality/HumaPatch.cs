@@ -16,7 +16,7 @@ static class HumaPatch
 
         if (!Functions.IsQuiverSlot(item)) return;
         string slotName = Functions.GetQuiverSlotName(item);
-        bool isEquipped = Functions.CheckQuiverExist(__instance, slotName) &&
+        bool isEquipped = Functions.AlreadyQuiverredUp(__instance, slotName) &&
                           Functions.GetQuiverSlot(__instance, slotName) == item;
 
         __result |= isEquipped;

@@ -1,3 +1,4 @@
+using System;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using HarmonyLib;
@@ -5,47 +6,10 @@ using BowsBeforeHoes.Extensions;
 using BowsBeforeHoes.Util;
 using JetBrains.Annotations;
 using UnityEngine;
+using Object = UnityEngine.Object;
 
 namespace BowsBeforeHoes.QuiverFunctionality;
 
-// Handles automatic ammo removal when using bows
-[HarmonyPatch(typeof(Attack), nameof(Attack.HaveAmmo))]
-internal static class AttackHaveAmmoPatch
-{
-    [UsedImplicitly]
-    private static void Postfix(Attack __instance, Humanoid character, ItemDrop.ItemData weapon, ref bool __result)
-    {
-        if (!character.IsPlayer()) return;
-        if (!Player.m_localPlayer) return;
-        if (string.IsNullOrEmpty(weapon.m_shared.m_ammoType)) return;
-
-        ItemDrop.ItemData? ammo = character.GetAmmoItem();
-        if (ammo != null && ammo.m_shared.m_ammoType != weapon.m_shared.m_ammoType)
-        {
-            ammo = character.GetInventory().GetAmmoItem(weapon.m_shared.m_ammoType);
-            if (ammo == null)
-            {
-                character.Message(MessageHud.MessageType.Center, "$msg_outof " + weapon.m_shared.m_ammoType);
-                __result = false;
-                return;
-            }
-        }
-
-        ammo ??= character.GetInventory().GetAmmoItem(weapon.m_shared.m_ammoType);
-        if (ammo == null)
-        {
-            character.Message(MessageHud.MessageType.Center, "$msg_outof " + weapon.m_shared.m_ammoType);
-            __result = false;
-            return;
-        }
-
-        Inventory? quiverBar = Player.m_localPlayer.GetQuiverBarInventory();
-        if (quiverBar == null) return;
-
-        // Check if there are equipped items in the quiver bar
-        if (quiverBar.m_inventory.Count(itemData => itemData.m_equipped) > 0) __result = true;
-    }
-}
 // Handles cleanup of arrow instances when a player is teleporting, we don't want the items being spawned as models when going through a portal
 [HarmonyPatch(typeof(TeleportWorld), nameof(TeleportWorld.Teleport))]
 internal static class TeleportPatch
@@ -346,5 +310,123 @@ public static class HumanoidEquipItemPatch
 
         // Send per-player data quiverDataYaml to all peers
         ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, "RPC_EquipQuiver", quiverData);
+    }
+}
+
+[HarmonyPatch(typeof(Player), nameof(Player.Awake))]
+static class PlayerAwakePatch
+{
+    [HarmonyPriority(Priority.VeryLow)]
+    private static void Postfix(Player __instance)
+    {
+        if (Player.m_localPlayer == null) return;
+        if (__instance == Player.m_localPlayer) return;
+        if (!BowsBeforeHoes.Util.Functions.QuiverEquipped()) return;
+        ItemDrop.ItemData itemData = Player.m_localPlayer.GetQuiverItemData();
+        if (itemData == null) return;
+        if (itemData.m_dropPrefab == null) return;
+        string data = QuiverSyncRPCs.SerializeQuiverData(new QuiverData
+        {
+            Size = SerializableVector3.FromVector3(BowsBeforeHoesPlugin.QuiverGo!.transform.localScale),
+            Rotation =
+                SerializableQuaternion.FromQuaternion(
+                    BowsBeforeHoesPlugin.QuiverGo.transform.localRotation),
+            BoneName = BowsBeforeHoesPlugin.CurrentBackboneName,
+            QuiverName = itemData?.m_dropPrefab.gameObject.name + "ViewOnly",
+            PlayerID = Player.m_localPlayer.GetPlayerID()
+        });
+        ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, "RPC_EquipQuiver", data);
+    }
+}
+
+// The older sync's part of taking off a quiver: tells the peers and destroys the worn model.
+// Runs before HumanoidUnEquipItemPatch (QuiverEquipmentPatch.cs), which then clears the slot.
+[HarmonyPatch(typeof(Humanoid), nameof(Humanoid.UnequipItem))]
+static class HumanoidUnEquipItemQuiverSyncPatch
+{
+    [HarmonyPriority(Priority.First)]
+    private static void Postfix(ref Humanoid __instance,
+        ItemDrop.ItemData? item,
+        bool triggerEquipEffects = true
+    )
+    {
+        if (item == null)
+        {
+            return;
+        }
+        if (!__instance.IsPlayer() || !Functions.IsQuiverSlot(item)) return;
+        string slotName = Functions.GetQuiverSlotName(item);
+
+        if (Functions.IsValidCustomSlotName(slotName))
+        {
+            ItemDrop.ItemData quiverItem = Functions.GetQuiverSlot(__instance, slotName);
+            if (item == quiverItem)
+            {
+                if (BowsBeforeHoesPlugin.QuiverGo != null)
+                {
+                    BowsBeforeHoesPlugin.BowsBeforeHoesLogger.LogDebug("Quiver " +
+                                                                       BowsBeforeHoesPlugin.QuiverGo.name +
+                                                                       " unequipped");
+                    BowsBeforeHoesPlugin.CurrentBackboneName = string.Empty;
+                    if (Player.m_localPlayer == null)
+                    {
+                        try
+                        {
+                            if (QuiverDataCache.CurrentQuiverData == null)
+                            {
+                                QuiverDataCache.UpdateQuiverData(new QuiverData
+                                {
+                                    Size = SerializableVector3.FromVector3(BowsBeforeHoesPlugin.QuiverGo.transform
+                                        .localScale),
+                                    Rotation =
+                                        SerializableQuaternion.FromQuaternion(BowsBeforeHoesPlugin.QuiverGo.transform
+                                            .localRotation),
+                                    BoneName = BowsBeforeHoesPlugin.QuiverGo.transform.parent.name,
+                                    QuiverName = item.m_dropPrefab.gameObject.name + "ViewOnly",
+                                    PlayerID = Game.instance.GetPlayerProfile().m_playerID
+                                });
+                            }
+
+                            string data = QuiverSyncRPCs.SerializeQuiverData(QuiverDataCache.CurrentQuiverData);
+                            ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, "RPC_UnEquipQuiver", data);
+                        }
+                        catch (Exception ex)
+                        {
+                            BowsBeforeHoesPlugin.BowsBeforeHoesLogger.LogErrorIfDebug(
+                                $"Error while trying to send RPC_EquipQuiver: {ex}");
+                        }
+                    }
+                    else
+                    {
+                        if (item.m_dropPrefab == null)
+                        {
+                            return;
+                        }
+
+                        string data = QuiverSyncRPCs.SerializeQuiverData(new QuiverData
+                        {
+                            Size = SerializableVector3.FromVector3(BowsBeforeHoesPlugin.QuiverGo.transform.localScale),
+                            Rotation =
+                                SerializableQuaternion.FromQuaternion(
+                                    BowsBeforeHoesPlugin.QuiverGo.transform.localRotation),
+                            BoneName = BowsBeforeHoesPlugin.QuiverGo.transform.parent.name,
+                            QuiverName = item.m_dropPrefab.gameObject.name + "ViewOnly",
+                            PlayerID = Player.m_localPlayer.GetPlayerID()
+                        });
+                        ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, "RPC_UnEquipQuiver", data);
+                    }
+
+                    QuiverDisplay.Quiver.ToggleQuiverVisUI(false);
+                    try
+                    {
+                        ZNetScene.instance.Destroy(BowsBeforeHoesPlugin.QuiverGo);
+                    }
+                    catch
+                    {
+                        UnityEngine.Object.DestroyImmediate(BowsBeforeHoesPlugin.QuiverGo);
+                    }
+                }
+            }
+        }
     }
 }

@@ -15,7 +15,7 @@ namespace BowsBeforeHoes.Util
   /// </summary>
   [SuppressMessage("ReSharper", "InconsistentNaming")]
   [SuppressMessage("ReSharper", "RedundantNullableFlowAttribute")]
-  public class Functions
+  public static class Functions
   {
     internal static void AutoDoc()
     {
@@ -33,7 +33,7 @@ namespace BowsBeforeHoes.Util
     /// <summary>
     /// Returns the quiver slot name stored on the item's drop prefab, or null if it has none.
     /// </summary>
-    public static string? GetQuiverSlotName(ItemDrop.ItemData? item)
+    public static string? GetQuiverSlotName(this ItemDrop.ItemData? item)
     {
       // Gives null for a null item, an item without a drop prefab, or a prefab without a
       // QuiverSlot.
@@ -41,7 +41,7 @@ namespace BowsBeforeHoes.Util
       return null;
     }
     
-    public static bool IsQuiverSlot(ItemDrop.ItemData? item)
+    public static bool IsQuiverSlot(this ItemDrop.ItemData? item)
     {
       // The component converts to bool, so a prefab without QuiverSlot gives false.
       return item is not null && item.m_dropPrefab && item.m_dropPrefab.GetComponent<QuiverSlot>();
@@ -54,7 +54,7 @@ namespace BowsBeforeHoes.Util
       return Player.m_localPlayer != null && IsQuiverSlot(item) && !QuiverEquipped();
     }
 
-    public static ItemDrop.ItemData? GetQuiverSlot(Humanoid humanoid, string? slotName)
+    public static ItemDrop.ItemData? GetQuiverSlot(this Humanoid humanoid, string? slotName)
     {
       // A null slot name, an unknown humanoid or an empty slot all give null.
       if (slotName == null ||
@@ -69,7 +69,7 @@ namespace BowsBeforeHoes.Util
     /// A null slot name is ignored. The inner dictionary is made on first use, and an item already
     /// in the slot is replaced.
     /// </summary>
-    public static void SetQuiverSlot(Humanoid humanoid, string? slotName, ItemDrop.ItemData item)
+    public static void SetQuiverSlot(this Humanoid humanoid, string? slotName, ItemDrop.ItemData item)
     {
       if (slotName == null)
         return;
@@ -92,7 +92,7 @@ namespace BowsBeforeHoes.Util
     /// Ordinal checks, so case must match: "BBH_Eitr_Quiver" passes, while "bbh_eitr_quiver" and
     /// "Eitr_Quiver" fail.
     /// </summary>
-    internal static bool IsValidCustomSlotName(string? customSlotName)
+    internal static bool IsValidCustomSlotName(this string? customSlotName)
     {
       return !string.IsNullOrEmpty(customSlotName) &&
              customSlotName.StartsWith("BBH", StringComparison.Ordinal) &&
@@ -103,7 +103,7 @@ namespace BowsBeforeHoes.Util
     /// Returns the first stored item that still carries a QuiverSlot. Dictionary order is not
     /// defined, so if several slots hold quivers, which one is returned is not fixed.
     /// </summary>
-    public static ItemDrop.ItemData? GetEquippedQuiver(Humanoid humanoid)
+    public static ItemDrop.ItemData? GetEquippedQuiver(this Humanoid humanoid)
     {
       if (!customSlotItemData.TryGetValue(humanoid, out var dictionary))
         return null;
@@ -248,7 +248,7 @@ namespace BowsBeforeHoes.Util
     /// A null name and a negative quality act as wildcards. With matchWorldLevel, items made at a
     /// lower world level than the current game are rejected.
     /// </summary>
-    public static bool IsItemFitsFilter(ItemDrop.ItemData item, string? name, int quality = -1,
+    public static bool IsItemFitsFilter(this ItemDrop.ItemData item, string? name, int quality = -1,
       bool matchWorldLevel = true)
     {
       if (name != null && item.m_shared.m_name != name) return false;
@@ -262,7 +262,7 @@ namespace BowsBeforeHoes.Util
     /// Only consumable, ammo and non-equipable ammo items whose ammo type matches can pass. A null
     /// matchPrefabName skips the prefab check.
     /// </summary>
-    public static bool IsItemFitsFilter(ItemDrop.ItemData item, string ammoName, string? matchPrefabName = null)
+    public static bool IsItemFitsFilter(this ItemDrop.ItemData item, string ammoName, string? matchPrefabName = null)
     {
       bool ammoTypeCheck = item.m_shared.m_itemType is
         ItemDrop.ItemData.ItemType.Consumable or 

@@ -12,6 +12,7 @@ static class ProjectileSpawnOnHitPatch
 {
     static void Postfix(Projectile __instance, GameObject go, Collider collider)
     {
+        //Tri-Whittler arrows are named "ProjectileArrow_TW", so we identify them by name
         // Only explosive projectiles with a spawn-on-hit, whose lowercased name ends in
         // "_tw(clone)", take this path.
         if (__instance.m_spawnOnHit == null || !__instance.name.ToLower().EndsWith("_tw(clone)") ||

@@ -1,0 +1,188 @@
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Reflection;
+using BepInEx;
+using BepInEx.Configuration;
+using BepInEx.Logging;
+using HarmonyLib;
+using UnityEngine;
+
+namespace BowsBeforeHoes
+{
+  [BepInPlugin(ModGUID, ModName, ModVersion)]
+  public class BowsBeforeHoesPlugin : BaseUnityPlugin
+  {
+    internal const string ModName = "BowsBeforeHoes";
+    internal const string ModVersion = "2.0.2";
+    internal const string Author = "BowsBeforeHoes";
+    internal const string ModGUID = Author + "." + ModName;
+
+    public static BowsBeforeHoesPlugin Context = null!;
+    internal readonly Harmony _harmony = new(ModGUID);
+    public static readonly ManualLogSource BowsBeforeHoesLogger = BepInEx.Logging.Logger.CreateLogSource(ModName);
+
+    /// <summary>The version mismatch message shown on the connection failed panel.</summary>
+    internal static string ConnectionError = "";
+
+    public static readonly List<GameObject> QuiverList = new();
+    public static readonly List<GameObject> BowList = new();
+
+    /// <summary>Set by other mods: the worn quiver's fill then counts 100 arrows as full.</summary>
+    public static bool WeightBaseSupport = false;
+
+    // Bow zoom state
+    internal static float BaseFov;
+    internal static float LastZoomFov;
+    internal static float NewZoomFov;
+    internal static float ZoomInTimer;
+    internal static float ZoomOutTimer;
+    internal static float ZoomOutDelayTimer;
+    internal static CurrentZoomState ZoomState = CurrentZoomState.Fixed;
+    internal static bool SpeedReduction;
+
+    public enum Toggle
+    {
+      On = 1,
+      Off = 0
+    }
+
+    public enum CurrentZoomState
+    {
+      Fixed,
+      ZoomingIn,
+      ZoomingOut
+    }
+
+    public enum GamepadButton
+    {
+      Unset,
+      ButtonA,
+      ButtonB,
+      ButtonX,
+      ButtonY,
+      LBumper,
+      RBumper,
+      LTrigger,
+      RTrigger,
+      LStick,
+      RStick,
+      Back,
+      Start,
+      DPadUp,
+      DPadDown,
+      DPadLeft,
+      DPadRight
+    }
+
+    public enum ArrowVisMode
+    {
+      ModArrow,
+      Material,
+      MeshAndMaterial
+    }
+
+    internal static ConfigEntry<Toggle> ConfigBowZoomEnabled = null!;
+    internal static ConfigEntry<Toggle> AutomaticBowZoom = null!;
+    internal static ConfigEntry<KeyboardShortcut> BowZoomKey = null!;
+    internal static ConfigEntry<float> BowZoomFactor = null!;
+    internal static ConfigEntry<float> BowZoomConstantTime = null!;
+    internal static ConfigEntry<float> StayInZoomTime = null!;
+    internal static ConfigEntry<KeyboardShortcut> BowDrawCancelKey = null!;
+    internal static ConfigEntry<Toggle> BowDrawMovementSpeedReductionEnabled = null!;
+    internal static ConfigEntry<Toggle> IsCrosshairVisible = null!;
+    internal static ConfigEntry<Toggle> IsBowCrosshairVisible = null!;
+    internal static ConfigEntry<Toggle> AutofillQuiver = null!;
+    internal static ConfigEntry<Toggle> CraftDirectlyToQuiver = null!;
+    internal static ConfigEntry<GamepadButton> QuiverOpenGamepadButton = null!;
+    internal static ConfigEntry<GamepadButton> QuiverOpenGamepadModifier = null!;
+    internal static ConfigEntry<KeyboardShortcut> configHotkeysModifier = null!;
+    internal static ConfigEntry<float> configHotkeysScale = null!;
+    internal static ConfigEntry<float> configHotkeysOffsetX = null!;
+    internal static ConfigEntry<float> configHotkeysOffsetY = null!;
+    internal static ConfigEntry<Toggle> FuckMyQuiver = null!;
+    internal static ConfigEntry<string> QuiverAttachPoint = null!;
+    internal static ConfigEntry<Vector3> QuiverPosition = null!;
+    internal static ConfigEntry<Vector3> QuiverRotation = null!;
+    internal static ConfigEntry<Vector3> QuiverScale = null!;
+    internal static ConfigEntry<ArrowVisMode> QuiverArrowVisuals = null!;
+    internal static ConfigEntry<float> SpawnArrowChance = null!;
+    internal static ConfigEntry<Toggle> LogArrowEffects = null!;
+
+    public void Awake()
+    {
+      Context = this;
+
+      ConfigBowZoomEnabled = Config.Bind("2 - Bow Zoom", "Bow Zoom Enabled", Toggle.On,
+        "Zooms the camera in while a bow is drawn.");
+      AutomaticBowZoom = Config.Bind("2 - Bow Zoom", "Automatic Bow Zoom", Toggle.On,
+        "Zooms in as soon as the bow is drawn; off, only while the zoom key is held.");
+      BowZoomKey = Config.Bind("2 - Bow Zoom", "Bow Zoom Key", new KeyboardShortcut(KeyCode.Mouse1),
+        "Held while drawing to zoom in.");
+      BowZoomFactor = Config.Bind("2 - Bow Zoom", "Bow Zoom Factor", 2f,
+        "The field of view is divided by this when fully zoomed in.");
+      BowZoomConstantTime = Config.Bind("2 - Bow Zoom", "Bow Zoom Time", 1f,
+        "Seconds the zoom in takes; 0 or less means 1.");
+      StayInZoomTime = Config.Bind("2 - Bow Zoom", "Stay In Zoom Time", 2f,
+        "Seconds the zoom stays after the bow is released while the zoom key is held.");
+      BowDrawCancelKey = Config.Bind("3 - Bow Handling", "Bow Draw Cancel Key", new KeyboardShortcut(KeyCode.E),
+        "While attack is held, this key cancels the draw.");
+      BowDrawMovementSpeedReductionEnabled = Config.Bind("3 - Bow Handling", "Walk While Drawing", Toggle.On,
+        "Drawing a bow makes the player walk.");
+      IsCrosshairVisible = Config.Bind("3 - Bow Handling", "Crosshair Visible", Toggle.On,
+        "Shows the crosshair.");
+      IsBowCrosshairVisible = Config.Bind("3 - Bow Handling", "Bow Crosshair Visible", Toggle.On,
+        "Shows the bow crosshair.");
+      AutofillQuiver = Config.Bind("4 - Quiver", "Autofill Quiver", Toggle.On,
+        "Picked up ammo goes into the worn quiver.");
+      CraftDirectlyToQuiver = Config.Bind("4 - Quiver", "Craft Directly To Quiver", Toggle.On,
+        "Crafted ammo goes into the worn quiver.");
+      QuiverOpenGamepadButton = Config.Bind("4 - Quiver", "Quiver Open Gamepad Button", GamepadButton.Unset,
+        "The gamepad button that opens the quiver under the cursor as a container; Unset means none.");
+      QuiverOpenGamepadModifier = Config.Bind("4 - Quiver", "Quiver Open Gamepad Modifier", GamepadButton.Unset,
+        "A gamepad button that has to be held with the open button; Unset means none.");
+      configHotkeysModifier = Config.Bind("5 - Quiver Hotkeys", "Hotkeys Modifier", new KeyboardShortcut(KeyCode.LeftControl),
+        "Held with a number key to equip that quiver slot's ammo.");
+      configHotkeysScale = Config.Bind("5 - Quiver Hotkeys", "Hotkeys Scale", 100f,
+        "Scale of the quiver hotkey bar, in percent.");
+      configHotkeysOffsetX = Config.Bind("5 - Quiver Hotkeys", "Hotkeys Offset X", 0f,
+        "Shifts the quiver hotkey bar from the bottom centre.");
+      configHotkeysOffsetY = Config.Bind("5 - Quiver Hotkeys", "Hotkeys Offset Y", 150f,
+        "Shifts the quiver hotkey bar from the bottom centre.");
+      FuckMyQuiver = Config.Bind("6 - Quiver Visual", "Hide Own Quiver", Toggle.Off,
+        "Hides the local player's own worn quiver.");
+      QuiverAttachPoint = Config.Bind("6 - Quiver Visual", "Quiver Attach Point", "Spine2",
+        "The joint the worn quiver hangs from.");
+      QuiverPosition = Config.Bind("6 - Quiver Visual", "Quiver Position", new Vector3(0f, 0.2f, -0.15f),
+        "The worn quiver's position, world-relative.");
+      QuiverRotation = Config.Bind("6 - Quiver Visual", "Quiver Rotation", Vector3.zero,
+        "The worn quiver's rotation, in degrees.");
+      QuiverScale = Config.Bind("6 - Quiver Visual", "Quiver Scale", Vector3.one,
+        "The worn quiver's scale.");
+      QuiverArrowVisuals = Config.Bind("6 - Quiver Visual", "Quiver Arrow Visuals", ArrowVisMode.Material,
+        "Arrows in the worn quiver keep the mod's look, take the ammo's material, or its mesh and material.");
+      SpawnArrowChance = Config.Bind("7 - Arrows", "Spawn Arrow Chance", 0.5f,
+        "The chance that an arrow drops where it hits.");
+      LogArrowEffects = Config.Bind("7 - Arrows", "Log Arrow Effects", Toggle.Off,
+        "Logs what each special arrow does.");
+
+      _harmony.PatchAll(Assembly.GetExecutingAssembly());
+    }
+
+    private void OnDestroy()
+    {
+      Config.Save();
+    }
+  }
+
+  public static class ManualLogSourceExtensions
+  {
+    [Conditional("DEBUG")]
+    public static void LogDebugIfDebug(this ManualLogSource logger, object data) => logger.LogDebug(data);
+
+    [Conditional("DEBUG")]
+    public static void LogWarningIfDebug(this ManualLogSource logger, object data) => logger.LogWarning(data);
+
+    [Conditional("DEBUG")]
+    public static void LogErrorIfDebug(this ManualLogSource logger, object data) => logger.LogError(data);
+  }
+}
