@@ -15,7 +15,7 @@ namespace BowsBeforeHoes
     internal const string ModName = "BowsBeforeHoes";
     internal const string ModVersion = "2.0.2";
     internal const string Author = "BowsBeforeHoes";
-    internal const string ModGUID = Author + "." + ModName;
+    public const string ModGUID = Author + "." + ModName;
 
     public static BowsBeforeHoesPlugin Context = null!;
     internal readonly Harmony _harmony = new(ModGUID);

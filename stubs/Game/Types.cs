@@ -223,3 +223,71 @@ public partial class SpawnAbility : MonoBehaviour
 public partial struct Vector2i
 {
 }
+
+public partial class ZSyncTransform : MonoBehaviour
+{
+}
+
+public partial struct ZDOID
+{
+}
+
+public partial class ZSocket
+{
+}
+
+public partial class Tameable : MonoBehaviour
+{
+}
+
+public partial interface IDestructible
+{
+}
+
+public partial interface IProjectile
+{
+}
+
+public partial class Heightmap : MonoBehaviour
+{
+}
+
+public partial class Demister : MonoBehaviour
+{
+}
+
+public partial class Floating : MonoBehaviour
+{
+}
+
+public partial class TimedDestruction : MonoBehaviour
+{
+}
+
+public partial class Switch : MonoBehaviour
+{
+}
+
+public partial class GrapplingPoint : MonoBehaviour
+{
+}
+
+public partial class GrapplingBlocker : MonoBehaviour
+{
+}
+
+public partial class ArcheryTarget : MonoBehaviour
+{
+}
+
+public partial class ShieldDomeImageEffect : MonoBehaviour
+{
+}
+
+public partial class UIGroupHandler : MonoBehaviour
+{
+}
+
+public partial class CraftingStation : MonoBehaviour
+{
+}

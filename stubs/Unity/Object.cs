@@ -29,7 +29,18 @@ namespace UnityEngine
         private int id = ++nextId;
         internal bool destroyed;
 
-        public string name { get; set; } = "";
+        private string nameRaw = "";
+
+        /// <summary>A component's name is its game object's.</summary>
+        public string name
+        {
+            get => this is Component { gameObjectRaw: { } go } ? go.name : nameRaw;
+            set
+            {
+                if (this is Component { gameObjectRaw: { } go }) go.name = value;
+                else nameRaw = value;
+            }
+        }
         public HideFlags hideFlags { get; set; }
 
         public Object() => Live.Add(this);
@@ -177,7 +188,6 @@ namespace UnityEngine
             foreach (Component c in source.components.Skip(1))
             {
                 var clone = (Component)Activator.CreateInstance(c.GetType(), true)!;
-                clone.name = c.name;
                 copy.AttachRaw(clone);
                 if (c is Behaviour b) ((Behaviour)clone).enabledRaw = b.enabledRaw;
                 map[c] = clone;
@@ -328,7 +338,6 @@ namespace UnityEngine
         public Component AddComponent(Type type)
         {
             var c = (Component)Activator.CreateInstance(type, true)!;
-            c.name = name;
             AttachRaw(c);
             if (c is Behaviour b && activeInHierarchy) b.ActiveChanged(true);
             return c;
@@ -732,5 +741,18 @@ namespace UnityEngine
                     break;
             }
         }
+    }
+}
+
+namespace UnityEngine
+{
+    /// <summary>Animation state: only the named bool parameters that screens read and set.</summary>
+    public class Animator : Behaviour
+    {
+        private readonly Dictionary<string, bool> bools = new();
+
+        public bool GetBool(string name) => bools.TryGetValue(name, out bool value) && value;
+
+        public void SetBool(string name, bool value) => bools[name] = value;
     }
 }

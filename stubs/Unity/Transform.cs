@@ -145,6 +145,8 @@ namespace UnityEngine
         public Vector2 anchorMin { get; set; } = new(0.5f, 0.5f);
         public Vector2 anchorMax { get; set; } = new(0.5f, 0.5f);
         public Vector2 pivot { get; set; } = new(0.5f, 0.5f);
+        public Vector2 offsetMin { get; set; }
+        public Vector2 offsetMax { get; set; }
         public Rect rect => new(-pivot.x * sizeDelta.x, -pivot.y * sizeDelta.y, sizeDelta.x, sizeDelta.y);
 
         public void SetSizeWithCurrentAnchors(Axis axis, float size)
@@ -157,6 +159,8 @@ namespace UnityEngine
             other.anchorMin = anchorMin;
             other.anchorMax = anchorMax;
             other.pivot = pivot;
+            other.offsetMin = offsetMin;
+            other.offsetMax = offsetMax;
         }
     }
 }

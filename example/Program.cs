@@ -1,0 +1,1 @@
+Host.Start(System.IO.Path.Combine(System.AppContext.BaseDirectory, "BepInEx"));

@@ -1,0 +1,39 @@
+// Stand-in for BepInEx's logging: log levels, ManualLogSource writing to the console, and Logger.CreateLogSource.
+using System;
+
+namespace BepInEx.Logging;
+
+[Flags]
+public enum LogLevel
+{
+    None = 0,
+    Fatal = 1,
+    Error = 2,
+    Warning = 4,
+    Message = 8,
+    Info = 16,
+    Debug = 32,
+    All = Fatal | Error | Warning | Message | Info | Debug
+}
+
+public class ManualLogSource
+{
+    public ManualLogSource(string sourceName) => SourceName = sourceName;
+
+    public string SourceName { get; }
+
+    /// <summary>Writes "[Level  :Source] data" to the console.</summary>
+    public void Log(LogLevel level, object data) => Console.WriteLine($"[{level,-7}:{SourceName,10}] {data}");
+
+    public void LogFatal(object data) => Log(LogLevel.Fatal, data);
+    public void LogError(object data) => Log(LogLevel.Error, data);
+    public void LogWarning(object data) => Log(LogLevel.Warning, data);
+    public void LogMessage(object data) => Log(LogLevel.Message, data);
+    public void LogInfo(object data) => Log(LogLevel.Info, data);
+    public void LogDebug(object data) => Log(LogLevel.Debug, data);
+}
+
+public static class Logger
+{
+    public static ManualLogSource CreateLogSource(string sourceName) => new(sourceName);
+}

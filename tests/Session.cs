@@ -1,0 +1,19 @@
+// Starts the example's host once for the whole run: the plug-in, the stand-in game and the player.
+using System.IO;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+internal static class Session
+{
+    private static bool started;
+
+    internal static readonly string Root = Path.Combine(Path.GetTempPath(), "bbh-tests-" + System.Environment.ProcessId);
+
+    internal static void Start()
+    {
+        if (started) return;
+        started = true;
+        Host.Start(Root);
+    }
+}
