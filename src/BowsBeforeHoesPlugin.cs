@@ -1,9 +1,17 @@
+using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
+using System.Linq;
 using System.Reflection;
 using BepInEx;
+using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using BepInEx.Logging;
+using BowsBeforeHoes.Managers;
+using BowsBeforeHoes.QuiverDisplay;
+using BowsBeforeHoes.QuiverFunctionality;
+using BowsBeforeHoes.Util;
 using HarmonyLib;
 using UnityEngine;
 
@@ -26,6 +34,9 @@ namespace BowsBeforeHoes
 
     public static readonly List<GameObject> QuiverList = new();
     public static readonly List<GameObject> BowList = new();
+
+    /// <summary>Every item of the mod's asset bundle, registered with ObjectDB and ZNetScene.</summary>
+    internal static readonly List<GameObject> Items = new();
 
     /// <summary>Set by other mods: the worn quiver's fill then counts 100 arrows as full.</summary>
     public static bool WeightBaseSupport = false;
@@ -165,7 +176,55 @@ namespace BowsBeforeHoes
       LogArrowEffects = Config.Bind("7 - Arrows", "Log Arrow Effects", Toggle.Off,
         "Logs what each special arrow does.");
 
+      LoadAssets();
       _harmony.PatchAll(Assembly.GetExecutingAssembly());
+      EpicLootCompat.Init();
+      PatchXPortal();
+
+      foreach (ConfigEntryBase entry in new ConfigEntryBase[] { configHotkeysModifier, configHotkeysScale, configHotkeysOffsetX, configHotkeysOffsetY })
+        entry.SettingChanged += Functions.RecreateUI;
+      foreach (ConfigEntryBase entry in new ConfigEntryBase[] { QuiverAttachPoint, QuiverPosition, QuiverRotation, QuiverScale })
+        entry.SettingChanged += (_, _) => QuiverVisual.RebuildAll();
+      SpawnArrowChance.SettingChanged += (_, _) => Functions.UpdateArrowChances();
+    }
+
+    private static Stream Resource(string name)
+    {
+      Assembly assembly = Assembly.GetExecutingAssembly();
+      return assembly.GetManifestResourceStream(assembly.GetManifestResourceNames().Single(n => n.EndsWith(name)))!;
+    }
+
+    /// <summary>Loads the mod's items and its English text.</summary>
+    private static void LoadAssets()
+    {
+      AssetBundle bundle = AssetBundle.LoadFromStream(Resource("bowsbeforehoes.json"));
+      Items.AddRange(bundle.LoadAllAssets<GameObject>().Where(go => go.GetComponent<ItemDrop>()));
+      GameObject Item(string name) => Items.First(i => i.name == name);
+      // The torch arrow shares the mist torch arrow's projectile: it takes its own copy before
+      // the mist torch's shot is hung on the shared one.
+      SpecialArrows.OwnProjectile(Item(SpecialArrows.Torch), "bow_projectile_" + SpecialArrows.Torch.ToLowerInvariant());
+      foreach (GameObject item in Items)
+      {
+        if (Functions.IsValidCustomSlotName(item.name)) QuiverList.Add(item);
+        else if (item.GetComponent<ItemDrop>().m_itemData.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Bow) BowList.Add(item);
+        else if (item.name != EitrBow.ArrowName) SpecialArrows.Attach(item);
+      }
+      EitrBow.Setup(Item(EitrBow.BowName), Item(EitrBow.ArrowName));
+      EitrBow.Ghost(Item("BBH_Eitr_Quiver"));
+
+      using var reader = new StreamReader(Resource("English.json"));
+      foreach (KeyValuePair<string, string> word in System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, string>>(reader.ReadToEnd())!)
+        Localization.instance.AddWord(word.Key, word.Value);
+    }
+
+    /// <summary>xPortal's UI covers the quiver bar: the bar hides while it shows.</summary>
+    private void PatchXPortal()
+    {
+      if (!Chainloader.PluginInfos.TryGetValue("xPortal", out PluginInfo xPortal) || !xPortal.Instance) return;
+      Type? ui = xPortal.Instance.GetType().Assembly.GetType("xPortal.XPortalUI");
+      if (ui == null) return;
+      _harmony.Patch(AccessTools.Method(ui, "Show"), postfix: new HarmonyMethod(typeof(Quiver), nameof(Quiver.XPortalUI_Show_Postfix)));
+      _harmony.Patch(AccessTools.Method(ui, "Hide"), postfix: new HarmonyMethod(typeof(Quiver), nameof(Quiver.XPortalUI_Hide_Postfix)));
     }
 
     private void OnDestroy()

@@ -13,6 +13,7 @@ static class ZNetSceneAwakePatch
 {
     static void Postfix(ZNetScene __instance)
     {
+        Parking.Register(__instance, BowsBeforeHoesPlugin.Items);
         Managers.DeepNorthArrows.Register(__instance);
         Managers.SpecialArrows.Register(__instance);
         QuiverFunctionality.QuiverInfusions.Register(__instance);
@@ -74,6 +75,7 @@ static class ObjectDBCopyOtherDBPatch
 {
     static void Postfix(ObjectDB __instance)
     {
+        Parking.Register(__instance, BowsBeforeHoesPlugin.Items, []);
         Managers.DeepNorthArrows.Register(__instance);
         Managers.SpecialArrows.Register(__instance);
         QuiverFunctionality.QuiverInfusions.Register(__instance);
@@ -85,6 +87,7 @@ static class ObjectDBAwakePatch
 {
     static void Postfix(ObjectDB __instance)
     {
+        Parking.Register(__instance, BowsBeforeHoesPlugin.Items, []);
         // DeepNorthArrows registers with the scene when one exists, and otherwise with the
         // ObjectDB.
         if (ZNetScene.instance != null)

@@ -6,14 +6,9 @@ using Xunit;
 
 internal static class Session
 {
-    private static bool started;
+    private static Player? player;
 
     internal static readonly string Root = Path.Combine(Path.GetTempPath(), "bbh-tests-" + System.Environment.ProcessId);
 
-    internal static void Start()
-    {
-        if (started) return;
-        started = true;
-        Host.Start(Root);
-    }
+    internal static Player Start() => player ??= Host.Start(Root);
 }

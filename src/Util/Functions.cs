@@ -1,7 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
+using System.IO;
 using System.Linq;
+using System.Text;
+using BepInEx;
 using BowsBeforeHoes.Extensions;
 using BowsBeforeHoes.Managers;
 using BowsBeforeHoes.QuiverDisplay;
@@ -19,6 +22,14 @@ namespace BowsBeforeHoes.Util
   {
     internal static void AutoDoc()
     {
+      var doc = new StringBuilder("# BowsBeforeHoes items\n\n| Prefab | Name | Description |\n| --- | --- | --- |\n");
+      foreach (GameObject item in BowsBeforeHoesPlugin.Items.Concat(DeepNorthArrows.All))
+      {
+        ItemDrop.ItemData.SharedData shared = item.GetComponent<ItemDrop>().m_itemData.m_shared;
+        doc.AppendLine($"| {item.name} | {Localization.instance.Localize(shared.m_name)} | {Localization.instance.Localize(shared.m_description)} |");
+      }
+      Directory.CreateDirectory(Paths.ConfigPath);
+      File.WriteAllText(Path.Combine(Paths.ConfigPath, BowsBeforeHoesPlugin.ModGUID + ".md"), doc.ToString());
     }
 
     #region QuiverSlot
