@@ -360,9 +360,13 @@ public partial class ZNet
         if (instance == this) instance = null;
     }
 
+    // Two ZNets in one process stand for two games: each is the instance while it reads its peers.
     private void Update()
     {
+        ZNet main = instance;
+        instance = this;
         foreach (ZNetPeer peer in m_peers.ToArray()) peer.m_rpc.Update();
+        instance = main;
     }
 
     public static long GetUID() => m_sessionID;
