@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using BepInEx;
 using BepInEx.Bootstrap;
 using BowsBeforeHoes;
 using BowsBeforeHoes.QuiverFunctionality;
@@ -11,8 +12,8 @@ using UnityEngine;
 using Xunit;
 using static ItemDrop.ItemData.ItemType;
 
-// Each test loads the EpicLoot stand-in and starts the plug-in's EpicLoot part, as when BepInEx loads
-// EpicLoot before the plug-in, then takes both back: the rest of the run has no EpicLoot.
+// The run has no EpicLoot: a test loads the EpicLoot stand-in and starts the plug-in's EpicLoot part again, as when
+// BepInEx loads EpicLoot before the plug-in; disposing takes both back.
 public class EpicLootTests : IDisposable
 {
     private const string Hint = "\n<color=#ADD8E6><b>$KEY_Use</b> Sockets</color>";
@@ -22,8 +23,6 @@ public class EpicLootTests : IDisposable
 
     public EpicLootTests()
     {
-        Chainloader.LoadPlugins(Path.Combine(AppContext.BaseDirectory, "EpicLoot.dll"));
-        EpicLootCompat.Init();
         player.GetInventory().m_inventory.Clear();
         player.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("BBH_Runed_Quiver"), 1);
         quiver = player.GetInventory().GetAllItems().Single();
@@ -35,13 +34,18 @@ public class EpicLootTests : IDisposable
         player.GetInventory().m_inventory.Clear();
         InventoryGui.instance.Hide();
         LootRoller.Config = new LootConfig();
-        UnityEngine.Object.Destroy(Chainloader.PluginInfos[EpicLootCompat.Guid].Instance);
-        Chainloader.PluginInfos.Remove(EpicLootCompat.Guid);
+        if (Chainloader.PluginInfos.Remove(EpicLootCompat.Guid, out PluginInfo epicLoot)) UnityEngine.Object.Destroy(epicLoot.Instance);
         Harmony harmony = BowsBeforeHoesPlugin.Context._harmony;
         foreach (MethodBase method in Harmony.GetAllPatchedMethods().Where(m => m.DeclaringType.Assembly == typeof(LootRoller).Assembly).ToList())
             harmony.Unpatch(method, HarmonyPatchType.All, harmony.Id);
         AccessTools.Property(typeof(EpicLootCompat), nameof(EpicLootCompat.OwnsTooltip)).SetValue(null, false);
         AccessTools.Field(typeof(EpicLootCompat), "_socketOverlayModifier").SetValue(null, null);
+    }
+
+    private static void LoadEpicLoot()
+    {
+        Chainloader.LoadPlugins(Path.Combine(AppContext.BaseDirectory, "EpicLoot.dll"));
+        EpicLootCompat.Init();
     }
 
     private static void Press(string button)
@@ -57,6 +61,7 @@ public class EpicLootTests : IDisposable
     [Fact]
     public void TheWornQuiverIsMagicGearAndEpicLootsTooltipOpensIt()
     {
+        LoadEpicLoot();
         player.EquipItem(quiver);
         Press("Inventory");
 
@@ -69,6 +74,7 @@ public class EpicLootTests : IDisposable
     [Fact]
     public void AQuiverIsMagicWithAnIconAndNoStackingUnlessEpicLootRestrictsIt()
     {
+        LoadEpicLoot();
         GameObject prefab = quiver.m_dropPrefab;
         ItemDrop.ItemData Item(GameObject drop, int icons = 1, int stack = 1, ItemDrop.ItemData.ItemType type = Misc) => new()
         {
@@ -91,6 +97,7 @@ public class EpicLootTests : IDisposable
     [Fact]
     public void OnAGamepadTheHintKeepsItsKeyAndTheUseKeyWithTheModifierLeavesTheQuiverClosed()
     {
+        LoadEpicLoot();
         ZInput.SetGamepadActive(true);
         string prompt = QuiverContainerGui.OpenPrompt(), hint = MagicTooltipPatches.GetSocketOpenHint(quiver);
         ZInput.SetGamepadActive(false);
@@ -103,5 +110,14 @@ public class EpicLootTests : IDisposable
         Press("Use");
         Input.SetKey(KeyCode.LeftAlt, false);
         Assert.False(InventoryGui.instance.IsContainerOpen());
+    }
+
+    [Fact]
+    public void WithoutEpicLootItsPartStartsWithNothingToPatch()
+    {
+        EpicLootCompat.Init();
+
+        Assert.False(EpicLootCompat.OwnsTooltip);
+        Assert.Empty(Harmony.GetAllPatchedMethods().Where(m => m.DeclaringType.Assembly == typeof(LootRoller).Assembly).SelectMany(m => Harmony.GetPatchInfo(m).Owners));
     }
 }
