@@ -1,4 +1,4 @@
-// Stand-in for the game's player: the local player, input handling, the hotbar, dodging, auto pickup, build mode and loading a save.
+// Stand-in for the game's player: the local player, input handling, the hotbar, the walk toggle, dodging, auto pickup, build mode and loading a save.
 using System.Linq;
 using UnityEngine;
 
@@ -56,6 +56,7 @@ public partial class Player
                     UseHotbarItem(i);
 
             if (ZInput.GetButtonDown("Dodge")) m_queuedDodge = true;
+            if (ZInput.GetButtonDown("ToggleWalk")) SetWalk(!GetWalk());
 
             SetControls(Vector3.zero,
                 ZInput.GetButtonDown("Attack"), ZInput.GetButton("Attack"),
