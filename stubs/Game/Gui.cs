@@ -5,6 +5,7 @@ using System.Linq;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
+using ItemDataManager;
 
 // Builds the parts a screen needs when its scene object was set up without them.
 internal static class GuiParts
@@ -215,6 +216,7 @@ public partial class InventoryGui
     public UIGroupHandler[] m_uiGroups = new UIGroupHandler[0];
     public EffectList m_moveItemEffects = new();
     public Recipe m_craftRecipe;
+    public ItemDrop.ItemData m_craftUpgradeItem;
 
     [NonSerialized] public Container m_currentContainer;
     [NonSerialized] public bool m_firstContainerUpdate = true;
@@ -438,8 +440,21 @@ public partial class InventoryGui
         else player.EquipItem(item);
     }
 
+    // Crafts the chosen recipe, or with an item to upgrade raises that item's quality by one, up to its maximum.
     public void DoCrafting(Player player)
     {
+        ItemDrop.ItemData upgrade = m_craftUpgradeItem;
+        if (upgrade != null)
+        {
+            if (upgrade.m_quality >= upgrade.m_shared.m_maxQuality) return;
+            // The item-data library notes the quality before and hands the upgrade to the item's data after.
+            upgrade.Data();
+            upgrade.m_quality++;
+            upgrade.Data();
+            player.GetInventory().Changed();
+            return;
+        }
+
         Recipe recipe = m_craftRecipe;
         if (recipe == null || recipe.m_item == null) return;
         Inventory inventory = player.GetInventory();

@@ -42,8 +42,12 @@ public partial class Player
 
     public override float GetSkillLevel(Skills.SkillType skill) => m_skills != null ? m_skills.GetSkillLevel(skill) : 0f;
 
-    public override void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null) =>
-        Debug.Log($"[{type}] {msg}" + (amount > 0 ? $" x{amount}" : ""));
+    // The local player's messages show on the HUD; others are only logged.
+    public override void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
+    {
+        if (this == m_localPlayer && MessageHud.instance != null) MessageHud.instance.ShowMessage(type, msg, amount, icon);
+        else Debug.Log($"[{type}] {msg}" + (amount > 0 ? $" x{amount}" : ""));
+    }
 
     public void Update()
     {
@@ -114,7 +118,8 @@ public partial class Player
     {
         if (IsTeleporting()) return;
         foreach (ItemDrop drop in UnityEngine.Object.FindObjectsOfType<ItemDrop>())
-            if (drop != null && Vector3.Distance(drop.transform.position, transform.position) <= m_autoPickupRange)
+            if (drop != null && Vector3.Distance(drop.transform.position, transform.position) <= m_autoPickupRange
+                && m_inventory.CanAddItem(drop.m_itemData))
                 Pickup(drop.gameObject);
     }
 

@@ -110,7 +110,10 @@ public partial class Localization
     public string Localize(string text)
     {
         if (string.IsNullOrEmpty(text)) return text ?? "";
-        return Token.Replace(text, match => m_translations.TryGetValue(match.Value.Substring(1), out string word) ? word : match.Value);
+        // "$KEY_<button>" reads as the key bound to the button.
+        return Token.Replace(text, match => m_translations.TryGetValue(match.Value.Substring(1), out string word) ? word
+            : match.Value.StartsWith("$KEY_", StringComparison.Ordinal) ? ZInput.instance.GetBoundKeyString(match.Value.Substring(5))
+            : match.Value);
     }
 }
 
@@ -129,7 +132,7 @@ public partial class ZInput
 
     public static ZInput instance => s_instance ??= new ZInput();
 
-    public readonly Dictionary<string, string> m_boundKeys = new();
+    public readonly Dictionary<string, string> m_boundKeys = new() { ["Use"] = "E" };
 
     private static ButtonState State(string name)
     {

@@ -1,0 +1,84 @@
+using System;
+using BowsBeforeHoes;
+using UnityEngine;
+using Xunit;
+using static QuiverPlay;
+
+public class QuiverFillingTests : IDisposable
+{
+    public QuiverFillingTests()
+    {
+        Session.Start();
+        Reset();
+    }
+
+    public void Dispose()
+    {
+        BowsBeforeHoesPlugin.AutofillQuiver.Value = BowsBeforeHoesPlugin.Toggle.On;
+        Reset();
+    }
+
+    [Fact]
+    public void AmmoDroppedOnAQuiverGoesIntoIt()
+    {
+        ItemDrop.ItemData quiver = Give("BBH_Leather_Quiver");
+        ItemDrop.ItemData arrows = Give("ArrowWood", 40);
+        UseOn(quiver);
+
+        Click(Gui.m_playerGrid, arrows.m_gridPos, KeyCode.LeftShift);
+        Click(Gui.m_playerGrid, quiver.m_gridPos);
+        Assert.Equal(20, InQuiver(quiver, "Wood arrow"));
+        Assert.Equal(20, InBag("Wood arrow"));
+        Assert.Null(Gui.m_dragGo);
+
+        Inventory stored = DummyItemDataThingy.Get(quiver)!.Inventory;
+        stored.AddItem(Prefab("ArrowWood"), 70);
+        stored.AddItem(Prefab("ArrowFlint"), 100);
+        stored.AddItem(Prefab("ArrowIron"), 100);
+        Click(Gui.m_playerGrid, arrows.m_gridPos, KeyCode.LeftShift);
+        Click(Gui.m_playerGrid, quiver.m_gridPos);
+        Assert.Equal(100, InQuiver(quiver, "Wood arrow"));
+        Assert.Equal(10, InBag("Wood arrow"));
+    }
+
+    [Fact]
+    public void PickedUpAndCraftedAmmoGoesIntoTheWornQuiver()
+    {
+        Player player = Player.m_localPlayer;
+        ItemDrop.ItemData quiver = Give("BBH_Leather_Quiver");
+        UseOn(quiver);
+        Reset();
+        Bag.AddItem(quiver);
+        player.EquipItem(quiver);
+        while (Bag.AddItem(Prefab("Crystal"), 30)) { }
+
+        Drop("ArrowBloodGold", 5);
+        Assert.Equal(5, InQuiver(quiver, "Blood gold arrow"));
+
+        Bag.RemoveItem("Crystal", 120);
+        Give("ArrowWood", 10);
+        Drop("ArrowWood", 5);
+        Drop("ArrowFlint", 5);
+        Assert.Equal(15, InBag("Wood arrow"));
+        Assert.Equal(5, InQuiver(quiver, "Flint arrow"));
+
+        BowsBeforeHoesPlugin.AutofillQuiver.Value = BowsBeforeHoesPlugin.Toggle.Off;
+        Drop("ArrowIron", 5);
+        Assert.Equal(5, InBag("Iron arrow"));
+
+        Give("FlametalNew");
+        Gui.m_craftRecipe = ObjectDB.instance.m_recipes.Find(r => r.name == "Recipe_ArrowBloodGold");
+        Gui.DoCrafting(player);
+        Assert.Equal(25, InQuiver(quiver, "Blood gold arrow"));
+        Assert.Equal(0, InBag("Blood gold arrow"));
+    }
+
+    // Drops the arrows at the player's feet and waits until they can be picked up.
+    private static void Drop(string prefab, int amount)
+    {
+        var item = Prefab(prefab).GetComponent<ItemDrop>().m_itemData.Clone();
+        item.m_dropPrefab = Prefab(prefab);
+        ItemDrop.DropItem(item, amount, Player.m_localPlayer.transform.position, Quaternion.identity);
+        Engine.Run(0.6f);
+    }
+}
