@@ -1,7 +1,7 @@
 using System;
-using BowsBeforeHoes;
 using UnityEngine;
 using Xunit;
+using static BowsBeforeHoes.BowsBeforeHoesPlugin;
 using static QuiverPlay;
 
 public class QuiverContainerTests : IDisposable
@@ -54,8 +54,8 @@ public class QuiverContainerTests : IDisposable
         string tooltip() => Element(Gui.m_playerGrid, quiver.m_gridPos).m_tooltip.m_text;
         UseOn(quiver);
         Assert.Contains("<b>E</b></color> Open quiver", tooltip());
-        BowsBeforeHoesPlugin.QuiverOpenGamepadButton.Value = BowsBeforeHoesPlugin.GamepadButton.ButtonY;
-        BowsBeforeHoesPlugin.QuiverOpenGamepadModifier.Value = BowsBeforeHoesPlugin.GamepadButton.LBumper;
+        QuiverOpenGamepadButton.Value = GamepadButton.ButtonY;
+        QuiverOpenGamepadModifier.Value = GamepadButton.LBumper;
         ZInput.SetGamepadActive(true);
         try
         {
@@ -78,8 +78,8 @@ public class QuiverContainerTests : IDisposable
         {
             ZInput.Release("JoyLBumper");
             ZInput.SetGamepadActive(false);
-            BowsBeforeHoesPlugin.QuiverOpenGamepadButton.Value = BowsBeforeHoesPlugin.GamepadButton.Unset;
-            BowsBeforeHoesPlugin.QuiverOpenGamepadModifier.Value = BowsBeforeHoesPlugin.GamepadButton.Unset;
+            QuiverOpenGamepadButton.Value = GamepadButton.Unset;
+            QuiverOpenGamepadModifier.Value = GamepadButton.Unset;
         }
 
         var chest = new GameObject("Chest").AddComponent<Container>();

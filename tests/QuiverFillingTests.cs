@@ -2,6 +2,7 @@ using System;
 using BowsBeforeHoes;
 using UnityEngine;
 using Xunit;
+using static BowsBeforeHoes.BowsBeforeHoesPlugin;
 using static QuiverPlay;
 
 public class QuiverFillingTests : IDisposable
@@ -14,7 +15,7 @@ public class QuiverFillingTests : IDisposable
 
     public void Dispose()
     {
-        BowsBeforeHoesPlugin.AutofillQuiver.Value = BowsBeforeHoesPlugin.Toggle.On;
+        AutofillQuiver.Value = Toggle.On;
         Reset();
     }
 
@@ -62,7 +63,7 @@ public class QuiverFillingTests : IDisposable
         Assert.Equal(15, InBag("Wood arrow"));
         Assert.Equal(5, InQuiver(quiver, "Flint arrow"));
 
-        BowsBeforeHoesPlugin.AutofillQuiver.Value = BowsBeforeHoesPlugin.Toggle.Off;
+        AutofillQuiver.Value = Toggle.Off;
         Drop("ArrowIron", 5);
         Assert.Equal(5, InBag("Iron arrow"));
 
