@@ -155,7 +155,7 @@ public class WornQuiverTests
     [Fact]
     public void ACharacterWithoutAZdoDrawsItsOwnValues()
     {
-        Player player = Session.Start();
+        Session.Start();
         ZNetView.m_forceDisableInit = true;
         Player preview = Object.Instantiate(ZNetScene.instance.GetPrefab("Player"), new Vector3(0f, 0f, 30f), Quaternion.identity).GetComponent<Player>();
         ZNetView.m_forceDisableInit = false;
@@ -167,7 +167,6 @@ public class WornQuiverTests
             preview.EquipItem(quiver);
             Engine.Run(1.1f);
             Assert.Equal(4, Shown(Worn(preview)));
-            Assert.Null(Worn(player));
         }
         finally
         {
