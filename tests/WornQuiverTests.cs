@@ -195,6 +195,7 @@ public class WornQuiverTests
         finally
         {
             AzuEPI.API.ChosenVanity.Clear();
+            AzuEPI.API.Slots.Clear();
             Chainloader.PluginInfos.Remove(info.Metadata.GUID);
             Object.Destroy(info.Instance);
             putBack();
