@@ -1,5 +1,6 @@
-// Stand-in for the extended player inventory plug-in: its API adds equipment slots and keeps the
-// items registered as a slot's vanity; no vanity is ever chosen, so a slot shows its worn item.
+// Stand-in for the extended player inventory plug-in: its API adds equipment slots, keeps the items
+// registered as a slot's vanity and the vanity item a character chose for a slot, which that
+// character then shows instead of the worn one.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -22,6 +23,9 @@ public static class API
 
     public static readonly Dictionary<string, List<string>> SlotVanity = new();
 
+    /// <summary>The vanity item's prefab name a character chose for a slot.</summary>
+    public static readonly Dictionary<(VisEquipment, string), string> ChosenVanity = new();
+
     public static bool AddSlot(string slotName, Func<Player, ItemDrop.ItemData> getItem, Func<ItemDrop.ItemData, bool> isValid)
     {
         Slots.Add(new Slot(slotName, getItem, isValid));
@@ -31,5 +35,6 @@ public static class API
     public static void RegisterSlotVanity(string slotName, IEnumerable<string> prefabNames) =>
         SlotVanity[slotName] = prefabNames.ToList();
 
-    public static int GetSlotVanity(VisEquipment visEquipment, string slotName, int itemHash) => itemHash;
+    public static int GetSlotVanity(VisEquipment visEquipment, string slotName, int itemHash) =>
+        ChosenVanity.TryGetValue((visEquipment, slotName), out string name) ? name.GetStableHashCode() : itemHash;
 }
