@@ -72,6 +72,7 @@ public partial class HitData
     public float m_backstabBonus = 1f;
     public int m_statusEffectHash;
     public Skills.SkillType m_skill;
+    public float m_skillLevel;
     public int m_toolTier;
     public Vector3 m_point;
     public Vector3 m_dir;
@@ -275,6 +276,12 @@ public partial class Projectile : IProjectile
                 return;
             }
         }
+        if (ZoneSystem.instance != null && to.y < ZoneSystem.instance.m_waterLevel)
+        {
+            transform.position = to;
+            OnHit(null, to, true, Vector3.up);
+            return;
+        }
         Vector3 step = to - from;
         if (step != Vector3.zero && Physics.Raycast(from, step, out RaycastHit hit, step.magnitude)
             && (m_owner == null || FindHitObject(hit.collider) != m_owner.gameObject))
@@ -298,6 +305,8 @@ public partial class Projectile : IProjectile
         if (go != null && !water)
             Damage(go, hitPoint);
         SpawnOnHit(go, collider);
+        if (collider != null && collider.GetComponent<ArcheryTarget>() is { } target)
+            target.OnHit(this);
         m_onHit?.Invoke(collider, hitPoint, water);
     }
 
@@ -443,7 +452,7 @@ public partial class Aoe : IProjectile
         HitData hit = new()
         {
             m_damage = m_damage, m_pushForce = m_attackForce, m_skill = m_skill, m_toolTier = m_toolTier,
-            m_point = point, m_dir = (point - transform.position).normalized, m_attacker = m_owner
+            m_skillLevel = m_owner != null ? m_owner.GetSkillLevel(m_skill) : 0f, m_point = point, m_dir = (point - transform.position).normalized, m_attacker = m_owner
         };
         string effect = target != null && target.IsBoss() && !string.IsNullOrEmpty(m_statusEffectIfBoss) ? m_statusEffectIfBoss : m_statusEffect;
         if (!string.IsNullOrEmpty(effect))

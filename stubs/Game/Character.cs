@@ -95,6 +95,8 @@ public partial class Character
 
     public void UseEitr(float amount) => m_eitr = Mathf.Max(0f, m_eitr - amount);
 
+    public void AddEitr(float amount) => m_eitr = Mathf.Min(m_maxEitr, m_eitr + amount);
+
     public virtual float GetSkillLevel(Skills.SkillType skill) => 0f;
 
     public virtual float GetSkillFactor(Skills.SkillType skill) => GetSkillLevel(skill) / 100f;
@@ -109,7 +111,7 @@ public partial class Character
     {
         if (m_dead) return;
         m_seman.OnDamaged(hit);
-        if (hit.m_statusEffectHash != 0) m_seman.AddStatusEffect(hit.m_statusEffectHash, true);
+        if (hit.m_statusEffectHash != 0) m_seman.AddStatusEffect(hit.m_statusEffectHash, true, 0, hit.m_skillLevel);
         SetHealth(m_currentHealth - hit.GetTotalDamage());
     }
 

@@ -353,4 +353,12 @@ public partial class ArcheryTarget
             return -1;
         return m_returnAmmo.FindIndex(a => a != null && a.m_itemData.m_shared.m_name == projectile.m_ammo.m_shared.m_name);
     }
+
+    // Hands the arrow back to the one who shot it, if it is one this target returns.
+    public void OnHit(Projectile projectile)
+    {
+        int index = FindAmmoIndex(projectile);
+        if (index >= 0 && projectile.m_owner is Humanoid shooter)
+            shooter.GetInventory().AddItem(m_returnAmmo[index].gameObject, 1);
+    }
 }

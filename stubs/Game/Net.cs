@@ -400,6 +400,8 @@ public partial class ZoneSystem
     public static ZoneSystem instance;
 
     public float m_groundHeight;
+    // The sea's surface: below the ground unless a lake is made.
+    public float m_waterLevel = -10f;
     [NonSerialized] public bool m_started;
 
     private void Awake() => instance = this;
