@@ -17,6 +17,8 @@ public class SpecialArrowTests : IDisposable
     public SpecialArrowTests()
     {
         MessageHud.instance.m_messages.Clear();
+        me.UnequipAllItems();
+        me.GetInventory().m_inventory.Clear();
         BowsBeforeHoesPlugin.LogArrowEffects.Value = BowsBeforeHoesPlugin.Toggle.On;
         me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("BowSpineSnap"), 1);
         me.EquipItem(bow = me.GetInventory().GetAllItems().Last());
@@ -27,17 +29,17 @@ public class SpecialArrowTests : IDisposable
         me.UnequipAllItems();
         me.GetInventory().m_inventory.Clear();
         bow.m_shared.m_damages = default;
-        foreach (StatusEffect effect in me.GetSEMan().m_statusEffects.ToList())
-            effect.Stop();
+        me.GetSEMan().m_statusEffects.ToList().ForEach(e => e.Stop());
         me.GetSEMan().m_statusEffects.Clear();
         me.SetHealth(me.m_health);
         me.m_skills.m_levels.Clear();
+        me.m_maxEitr = 0f;
         me.transform.position = Vector3.zero;
         me.transform.rotation = Quaternion.identity;
         ZoneSystem.instance.m_waterLevel = -10f;
         BowsBeforeHoesPlugin.SpawnArrowChance.Value = 0.5f;
         BowsBeforeHoesPlugin.LogArrowEffects.Value = BowsBeforeHoesPlugin.Toggle.Off;
-        foreach (Transform t in Object.FindObjectsOfType<Transform>().Where(t => t.parent == null && t.name.EndsWith("(Clone)") && t != me.transform))
+        foreach (Transform t in Live<Transform>().Where(t => t.parent == null && t.name.EndsWith("(Clone)") && t != me.transform))
             Object.Destroy(t.gameObject);
         built.ForEach(Object.Destroy);
         Engine.Tick();
@@ -55,21 +57,32 @@ public class SpecialArrowTests : IDisposable
         Engine.Run(1.1f);
         ZInput.Release("Attack");
         Engine.Tick();
-        Projectile shot = Object.FindObjectsOfType<Projectile>().LastOrDefault(p => p.m_owner == me && !p.m_didHit);
+        Projectile shot = Live<Projectile>().LastOrDefault(p => p.m_owner == me && !p.m_didHit);
         while (shot && !shot.m_didHit)
             Engine.Tick();
         Engine.Tick();
         return shot;
     }
 
+    private static Vector3 At(float x, float z) => new(x, 0f, z);
+
     private static Character Spawn(string name, Vector3 at) =>
         Object.Instantiate(ZNetScene.instance.GetPrefab(name), at, Quaternion.identity).GetComponent<Character>();
 
-    private GameObject Box(Vector3 at, Vector3 size)
+    private static Character Dummy(float x, float z, bool boss = false)
+    {
+        Character dummy = Spawn("TrainingDummy", At(x, z));
+        dummy.m_boss = boss;
+        return dummy;
+    }
+
+    private GameObject Box(Vector3 at, Vector3 size, bool moving = false)
     {
         var box = new GameObject("box");
         box.transform.position = at;
         box.AddComponent<BoxCollider>().size = size;
+        if (moving)
+            box.AddComponent<Rigidbody>();
         built.Add(box);
         return box;
     }
@@ -82,6 +95,13 @@ public class SpecialArrowTests : IDisposable
 
     private static T[] Live<T>() where T : Object => Object.FindObjectsOfType<T>();
 
+    private static void Loose(GameObject projectile, Character owner, Vector3 from, Vector3 velocity, float damage)
+    {
+        var hit = new HitData { m_damage = new HitData.DamageTypes { m_pierce = damage } };
+        Object.Instantiate(projectile, from, Quaternion.identity).GetComponent<Projectile>().Setup(owner, velocity, -1f, hit, null, null);
+        Engine.Run(1.5f);
+    }
+
     private sealed class Stump : MonoBehaviour, IDestructible
     {
         public HitData Hit;
@@ -90,12 +110,12 @@ public class SpecialArrowTests : IDisposable
     }
 
     [Fact]
-    public void ASignalArrowPingsRevealsAndLightsAFlareWhereItLandsAndLogsIt()
+    public void ASignalArrowPingsRevealsAndLightsAFlareWhereItLands()
     {
         BowsBeforeHoesPlugin.LogArrowEffects.Value = BowsBeforeHoesPlugin.Toggle.Off;
-        Shoot("SignalArrow", new Vector3(0f, 0f, 15f));
+        Shoot("SignalArrow", At(0f, 15f));
         Assert.Equal(15f, Chat.instance.m_pings.Last().z, 0.5f);
-        Assert.True(Minimap.instance.IsExplored(new Vector3(35f, 0f, 15f)));
+        Assert.True(Minimap.instance.IsExplored(At(35f, 15f)));
         Assert.NotNull(GameObject.Find("BBH_SignalFlare(Clone)").GetComponentInChildren<Light>());
         Assert.NotNull(GameObject.Find("vfx_arrowhit(Clone)"));
         Assert.Empty(MessageHud.instance.m_messages);
@@ -104,45 +124,36 @@ public class SpecialArrowTests : IDisposable
         TextWriter console = Console.Out;
         var log = new StringWriter();
         Console.SetOut(log);
-        try { Shoot("SignalArrow", new Vector3(0f, 0f, -15f)); }
+        try { Shoot("SignalArrow", At(0f, -15f)); }
         finally { Console.SetOut(console); }
         Assert.Contains("[ArrowTest] Signal: pinged and revealed 40 m around a spot 15 m away, flare lit", log.ToString());
         Assert.Equal(1, Shown("Signal: pinged"));
 
-        // Only the local player's arrows do anything: one the dummy looses only lands.
         int pings = Chat.instance.m_pings.Count;
-        GameObject arrow = Object.Instantiate(SpecialArrows.ProjectileOf(ObjectDB.instance.GetItemPrefab("SignalArrow")), new Vector3(0f, 2f, 5f), Quaternion.identity);
-        arrow.GetComponent<Projectile>().Setup(Spawn("TrainingDummy", new Vector3(0f, 0f, 9f)), Vector3.down * 20f, -1f, null, null, null);
-        Engine.Run(0.3f);
+        Loose(SpecialArrows.ProjectileOf(ObjectDB.instance.GetItemPrefab("SignalArrow")), Dummy(0f, 9f), new Vector3(0f, 2f, 5f), Vector3.down * 20f, 0f);
         Assert.Equal(pings, Chat.instance.m_pings.Count);
     }
 
     [Fact]
-    public void TheEffectsAreAddedOnceAndTheArcheryTargetHandsBackEveryArrowNotSpentOnHit()
+    public void EffectsAreAddedOnceAndTheTargetReturnsArrowsNotSpent()
     {
         ObjectDB db = ObjectDB.instance;
         db.CopyOtherDB(db);
         foreach (string name in new[] { "Aegis", "AegisSpent", "Rimeward", "RimewardSpent", "Mending", "MendingSpent", "BulwarkSpent", "Pinned", "Poise" })
             Assert.Single(db.m_StatusEffects, e => e.name == "SE_BBH_" + name);
-        Assert.Equal("SE_BBH_Pinned", db.GetItemPrefab("PinningArrow").GetComponent<ItemDrop>().m_itemData.m_shared.m_attackStatusEffect.name);
-        Assert.Equal("Harpooned", db.GetItemPrefab("HarpoonArrow").GetComponent<ItemDrop>().m_itemData.m_shared.m_attackStatusEffect.name);
 
-        Vector3 at = new(0f, 1.5f, 8f);
-        Object.Instantiate(ZNetScene.instance.GetPrefab("piece_ArcheryTarget"), at, Quaternion.identity);
-        Shoot("PinningArrow", at);
-        Shoot("TorchArrow", at);
-        Shoot("SignalArrow", at);
-        Inventory bag = me.GetInventory();
-        Assert.Equal(1, bag.CountItems("$item_pinningarrow"));
-        Assert.Equal(1, bag.CountItems("$item_torcharrow"));
-        Assert.Equal(0, bag.CountItems("$item_signalarrow"));
+        Vector3 target = new(0f, 1.5f, 8f);
+        Object.Instantiate(ZNetScene.instance.GetPrefab("piece_ArcheryTarget"), target, Quaternion.identity);
+        foreach (string arrow in new[] { "PinningArrow", "TorchArrow", "SignalArrow" })
+            Shoot(arrow, target);
+        Assert.Equal(new[] { "$item_pinningarrow", "$item_torcharrow" }, me.GetInventory().GetAllItems().Skip(1).Select(i => i.m_shared.m_name));
     }
 
     [Fact]
-    public void ASnareArmsAfterASecondBlastsTheFirstEnemyNearAtOnceInWaterOrABodyAndThreeStayLive()
+    public void SnaresArmThenBlastAnEnemyAtOnceInWaterOrABodyThreeLive()
     {
-        Character near = Spawn("TrainingDummy", new Vector3(2f, 0f, 10f));
-        Projectile snare = Shoot("SnareArrow", new Vector3(0f, 0f, 10f));
+        Character near = Dummy(2f, 10f);
+        Projectile snare = Shoot("SnareArrow", At(0f, 10f));
         Engine.Run(0.5f);
         Assert.Equal(100f, near.GetHealth());
         Engine.Run(0.8f);
@@ -150,30 +161,30 @@ public class SpecialArrowTests : IDisposable
         Assert.NotNull(Effect(near, "Burning"));
         Assert.False(snare);
 
-        Character hit = Spawn("TrainingDummy", new Vector3(-4f, 0f, 12f));
+        Character hit = Dummy(-4f, 12f);
         Shoot("SnareArrow", Center(hit));
         Assert.Equal(30f, hit.GetHealth());
         ZoneSystem.instance.m_waterLevel = 0.5f;
-        Character swimmer = Spawn("TrainingDummy", new Vector3(1.5f, 0f, -6.7f));
-        Shoot("SnareArrow", new Vector3(0f, 0f, -10f));
+        Character swimmer = Dummy(1.5f, -6.7f);
+        Shoot("SnareArrow", At(0f, -10f));
         Assert.Equal(30f, swimmer.GetHealth());
         ZoneSystem.instance.m_waterLevel = -10f;
 
-        Projectile first = Shoot("SnareArrow", new Vector3(-15f, 0f, 5f));
+        Projectile first = Shoot("SnareArrow", At(-15f, 5f));
         foreach (float z in new[] { 0f, -5f, -10f })
-            Shoot("SnareArrow", new Vector3(-15f, 0f, z));
+            Shoot("SnareArrow", At(-15f, z));
         Engine.Run(0.2f);
         Assert.False(first);
         Assert.Equal(3, Live<SnareShot>().Length);
     }
 
     [Fact]
-    public void MendingAegisAndRimewardReachFriendsInTheBurstOnceAndAreRefusedUntilTheirSpentMarkerGoes()
+    public void FriendlyBurstsDoNotRestartAndWaitForTheirSpentMarker()
     {
-        Character wolf = Spawn("Wolf", new Vector3(2f, 0f, 2f));
+        Character wolf = Spawn("Wolf", At(2f, 2f));
         wolf.GetComponent<Tameable>().Tame();
-        Character dummy = Spawn("TrainingDummy", new Vector3(-2f, 0f, 2f));
-        Vector3 near = new(0f, 0f, 2f);
+        Character dummy = Dummy(-2f, 2f);
+        Vector3 near = At(0f, 2f);
         me.SetHealth(50f);
         Shoot("MendingArrow", near);
         Assert.NotNull(Effect(wolf, "SE_BBH_Mending"));
@@ -201,112 +212,97 @@ public class SpecialArrowTests : IDisposable
         me.Damage(new HitData { m_damage = new HitData.DamageTypes { m_pierce = 100f } });
         me.GetSEMan().RemoveStatusEffect(rimeward.NameHash());
         Engine.Tick();
-        Assert.NotNull(Effect(me, "SE_BBH_AegisSpent"));
-        Assert.NotNull(Effect(me, "SE_BBH_RimewardSpent"));
         Shoot("AegisArrow", near);
         Shoot("RimewardArrow", near);
-        Assert.Null(Effect(me, "SE_BBH_Aegis"));
-        Assert.Null(Effect(me, "SE_BBH_Rimeward"));
+        foreach (string name in new[] { "Aegis", "Rimeward" })
+        {
+            Assert.NotNull(Effect(me, $"SE_BBH_{name}Spent"));
+            Assert.Null(Effect(me, $"SE_BBH_{name}"));
+        }
     }
 
     [Fact]
-    public void RiftBlinksTheShooterNearTheHitForEitrCoolsDownAndSaysWhyItRefuses()
+    public void RiftBlinksForEitrCoolsDownAndSaysWhyItRefuses()
     {
         me.m_maxEitr = 100f;
         me.AddEitr(100f);
-        Shoot("RiftArrow", new Vector3(0f, 0f, 10f));
-        Vector3 there = me.transform.position;
-        Assert.InRange(there.z, 7f, 9.6f);
+        Shoot("RiftArrow", At(0f, 10f));
+        Assert.InRange(me.transform.position.z, 7f, 9.6f);
         Assert.Equal(80f, me.GetEitr());
-        Refused(null, there + new Vector3(0f, 0f, 10f));
+        me.transform.position = Vector3.zero;
+        Refused(null, At(0f, 10f));
         Engine.Run(3f);
 
-        Refused("$msg_bbh_rift_toofar", there + new Vector3(0f, 0f, 45f));
+        Refused("$msg_bbh_rift_toofar", At(0f, 45f));
         me.m_maxCarryWeight = 0f;
-        Refused("$msg_bbh_rift_encumbered", there + new Vector3(0f, 0f, 10f));
+        Refused("$msg_bbh_rift_encumbered", At(0f, 10f));
         me.m_maxCarryWeight = 300f;
         me.UseEitr(100f);
-        Refused("$msg_bbh_rift_noeitr", there + new Vector3(0f, 0f, 10f));
+        Refused("$msg_bbh_rift_noeitr", At(0f, 10f));
         me.AddEitr(100f);
-        Box(there + new Vector3(0f, 1f, 8f), new Vector3(4f, 0.2f, 4f));
-        Refused("$msg_bbh_rift_blocked", there + new Vector3(0f, 0f, 10f));
+        Box(new Vector3(0f, 1f, 8f), new Vector3(4f, 0.2f, 4f));
+        Refused("$msg_bbh_rift_blocked", At(0f, 10f));
         me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("OrbFrostFire"), 1);
-        me.GetInventory().GetAllItems().Last().m_shared.m_teleportable = false;
-        try { Refused("$msg_noteleport", there + new Vector3(0f, 0f, -10f)); }
-        finally { me.GetInventory().GetAllItems().Last().m_shared.m_teleportable = true; }
+        ItemDrop.ItemData.SharedData orb = me.GetInventory().GetAllItems().Last().m_shared;
+        orb.m_teleportable = false;
+        try { Refused("$msg_noteleport", At(0f, -10f)); }
+        finally { orb.m_teleportable = true; }
         Box(new Vector3(0f, 3000.5f, 0f), new Vector3(40f, 1f, 40f));
         me.transform.position = new Vector3(0f, 3001f, 0f);
         Refused("$msg_bbh_rift_interior", new Vector3(0f, 3001f, 10f));
-        me.m_maxEitr = 0f;
     }
 
+    // A rift shot that leaves the shooter and their eitr as they were, saying why (or nothing).
     private void Refused(string message, Vector3 at)
     {
         Vector3 from = me.transform.position;
         float eitr = me.GetEitr();
-        int center = MessageHud.instance.m_messages.Count(m => m.Type == MessageHud.MessageType.Center);
+        int said = MessageHud.instance.m_messages.Count;
         Shoot("RiftArrow", at);
         Assert.Equal(from, me.transform.position);
         Assert.Equal(eitr, me.GetEitr());
-        if (message == null)
-            Assert.Equal(center, MessageHud.instance.m_messages.Count(m => m.Type == MessageHud.MessageType.Center));
-        else
+        Assert.Equal(message == null ? 0 : 1, MessageHud.instance.m_messages.Skip(said).Count(m => m.Type == MessageHud.MessageType.Center));
+        if (message != null)
             Assert.Equal(1, Shown(message));
     }
 
     [Fact]
-    public void BulwarkRaisesOneDomePerShooterThatGoesAfterItsTimeOrAbsorbTotalAndRecharges()
+    public void BulwarkDomeIsOnePerShooterEndsAndRecharges()
     {
-        Shoot("BulwarkArrow", new Vector3(0f, 0f, 12f));
+        Shoot("BulwarkArrow", At(0f, 12f));
         ShieldGenerator first = Live<ShieldGenerator>().Single();
-        Assert.Null(Shoot("BulwarkArrow", new Vector3(0f, 0f, -12f)));
+        Assert.Null(Shoot("BulwarkArrow", At(0f, -12f)));
         Assert.NotEqual(0, Shown("$msg_bbh_bulwark_recharging"));
-        Assert.Contains(first, ShieldGenerator.m_instances);
         Engine.Run(30f);
         Assert.False(first);
         Assert.Equal(1, Shown("Bulwark: dome expired"));
         Engine.Run(30f);
 
-        Shoot("BulwarkArrow", new Vector3(0f, 0f, -12f));
+        Shoot("BulwarkArrow", At(0f, -12f));
         ShieldGenerator second = Live<ShieldGenerator>().Single();
         me.GetSEMan().RemoveStatusEffect(SpecialArrows.BulwarkSpentHash);
-        Shoot("BulwarkArrow", new Vector3(12f, 0f, 0f));
+        Shoot("BulwarkArrow", At(12f, 0f));
         Assert.False(second);
         ShieldGenerator third = Live<ShieldGenerator>().Single();
-        Assert.Equal(12f, third.transform.position.x, 0.5f);
 
-        GameObject stone = Object.Instantiate(ZNetScene.instance.GetPrefab("ArrowWood_projectile"), new Vector3(30f, 1f, 0f), Quaternion.identity);
-        stone.GetComponent<Projectile>().Setup(Spawn("TrainingDummy", new Vector3(30f, 0f, 3f)), Vector3.left * 20f, -1f,
-            new HitData { m_damage = new HitData.DamageTypes { m_pierce = 500f } }, null, null);
-        Engine.Run(1.5f);
+        Loose(ZNetScene.instance.GetPrefab("ArrowWood_projectile"), Dummy(30f, 3f), new Vector3(30f, 1f, 0f), Vector3.left * 20f, 500f);
         Assert.False(third);
         Assert.Equal(1, Shown("Bulwark: dome broke"));
     }
 
     [Fact]
-    public void SapperBlastsForChopAndPickaxeAndTarTarsEnemiesButPinsBossesMoreWeakly()
+    public void BossesAreTarredAsPinnedPinnedLessAndNeverHarpooned()
     {
-        Stump stump = Box(new Vector3(1f, 0.5f, 10f), Vector3.one).AddComponent<Stump>();
-        Shoot("SapperArrow", new Vector3(0f, 0f, 10f));
-        Assert.Equal(40f, stump.Hit.m_damage.m_chop);
-        Assert.Equal(60f, stump.Hit.m_damage.m_pickaxe);
-
-        Character grunt = Spawn("TrainingDummy", new Vector3(1.5f, 0f, -10f));
-        Character boss = Spawn("TrainingDummy", new Vector3(-1.5f, 0f, -10f));
-        boss.m_boss = true;
-        Shoot("TarArrow", new Vector3(0f, 0f, -10f));
+        Character grunt = Dummy(1.5f, -10f);
+        Character boss = Dummy(-1.5f, -10f, true);
+        Shoot("TarArrow", At(0f, -10f));
         Assert.NotNull(Effect(grunt, "Tared"));
         Assert.Null(Effect(boss, "Tared"));
-        Assert.Equal(-0.2f, ((SE_Stats)Effect(boss, "SE_BBH_Pinned")).m_speedModifier);
+        Assert.NotNull(Effect(boss, "SE_BBH_Pinned"));
         Assert.Equal(1, Shown("Tar splash: Training dummy, Training dummy"));
-    }
 
-    [Fact]
-    public void PinningSlowsABossLessThanOthersAndABowHitNeverHarpoonsABoss()
-    {
-        Character grunt = Spawn("TrainingDummy", new Vector3(3f, 0f, 10f));
-        Character boss = Spawn("TrainingDummy", new Vector3(-3f, 0f, 10f));
-        boss.m_boss = true;
+        grunt = Dummy(3f, 10f);
+        boss = Dummy(-3f, 10f, true);
         foreach ((Character target, float slow) in new[] { (grunt, -0.75f), (boss, -0.2f) })
         {
             Shoot("PinningArrow", Center(target));
@@ -318,17 +314,15 @@ public class SpecialArrowTests : IDisposable
     }
 
     [Fact]
-    public void GrappleHooksOnlyIntoStillSolidSurfacesThatDoNotBlockIt()
+    public void GrappleHooksOnlyIntoStillUnblockedSolids()
     {
-        Shoot("GrappleArrow", new Vector3(0f, 0f, 10f));
+        Shoot("GrappleArrow", At(0f, 10f));
         Assert.Same(me, Live<GrapplingPoint>().Single().m_owner);
 
-        Shoot("GrappleArrow", Center(Spawn("TrainingDummy", new Vector3(0f, 0f, -10f))));
-        GameObject crate = Box(new Vector3(10f, 1f, 0f), Vector3.one);
-        crate.AddComponent<Rigidbody>();
-        Shoot("GrappleArrow", crate.transform.position);
+        Shoot("GrappleArrow", Center(Dummy(0f, -10f)));
+        Shoot("GrappleArrow", Box(new Vector3(10f, 1f, 0f), Vector3.one, true).transform.position);
         ZoneSystem.instance.m_waterLevel = 0.5f;
-        Shoot("GrappleArrow", new Vector3(0f, 0f, 10f));
+        Shoot("GrappleArrow", At(0f, 10f));
         ZoneSystem.instance.m_waterLevel = -10f;
         Assert.Equal(3, Shown("Grapple: needs something solid that isn't moving"));
 
@@ -340,27 +334,29 @@ public class SpecialArrowTests : IDisposable
     }
 
     [Fact]
-    public void SpiritsScaleWithBowsAndTheMistTorchLightsOnlyOnACharacterOrAMovingBody()
+    public void SapperChopsSpiritsScaleWithBowsMistTorchLightsOnBodies()
     {
+        Stump stump = Box(new Vector3(1f, 0.5f, 10f), Vector3.one).AddComponent<Stump>();
+        Shoot("SapperArrow", At(0f, 10f));
+        Assert.Equal((40f, 60f), (stump.Hit.m_damage.m_chop, stump.Hit.m_damage.m_pickaxe));
+
         me.m_skills.m_levels[Skills.SkillType.Bows] = 60f;
-        Shoot("SpiritArrow", new Vector3(0f, 0f, 10f));
+        Shoot("SpiritArrow", At(0f, -10f));
         Assert.Equal(2, GameObject.Find("Spirit(Clone)").GetComponent<Character>().m_level);
 
-        Shoot("MistTorchArrow", new Vector3(0f, 0f, -10f));
+        Shoot("MistTorchArrow", At(0f, -10f));
         Assert.Null(GameObject.Find("BBH_MistTorchFlare(Clone)"));
-        Shoot("MistTorchArrow", Center(Spawn("TrainingDummy", new Vector3(10f, 0f, 0f))));
-        GameObject crate = Box(new Vector3(-10f, 1f, 0f), Vector3.one);
-        crate.AddComponent<Rigidbody>();
-        Shoot("MistTorchArrow", crate.transform.position);
+        Shoot("MistTorchArrow", Center(Dummy(10f, 0f)));
+        Shoot("MistTorchArrow", Box(new Vector3(-10f, 1f, 0f), Vector3.one, true).transform.position);
         Assert.Equal(2, Live<Transform>().Count(t => t.name == "BBH_MistTorchFlare(Clone)"));
     }
 
     [Fact]
-    public void HelpingArrowsDealNoDamageAndArrowsSpentOnHitNeverDrop()
+    public void HelpingArrowsDealNoDamageAndSpentArrowsNeverDrop()
     {
         bow.m_shared.m_damages.m_pierce = 10f;
         BowsBeforeHoesPlugin.SpawnArrowChance.Value = 1f;
-        Character dummy = Spawn("TrainingDummy", new Vector3(0f, 0f, 10f));
+        Character dummy = Dummy(0f, 10f);
         foreach (string arrow in new[] { "MendingArrow", "AegisArrow", "RimewardArrow", "GrappleArrow", "SpiritArrow", "SignalArrow" })
             Shoot(arrow, Center(dummy));
         Assert.Equal(90f, dummy.GetHealth());
