@@ -142,13 +142,14 @@ public partial class Attack
         return true;
     }
 
-    // Pays the ammo and fires at the character's current draw.
+    // Pays the ammo, plays the weapon's trigger effect and fires at the character's current draw.
     public bool Start(Humanoid character, ItemDrop.ItemData weapon)
     {
         m_character = character;
         m_weapon = weapon;
         if (!UseAmmo(out _))
             return false;
+        weapon.m_shared.m_triggerEffect.Create(character.transform.position, character.transform.rotation, character.transform);
         m_attackDrawPercentage = m_bowDraw ? character.GetAttackDrawPercentage() : 0f;
         FireProjectileBurst();
         return true;

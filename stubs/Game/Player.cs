@@ -42,8 +42,11 @@ public partial class Player
 
     public override float GetSkillLevel(Skills.SkillType skill) => m_skills != null ? m_skills.GetSkillLevel(skill) : 0f;
 
-    public override void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null) =>
-        Debug.Log($"[{type}] {msg}" + (amount > 0 ? $" x{amount}" : ""));
+    // The local player's messages show on the screen.
+    public override void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
+    {
+        if (this == m_localPlayer && MessageHud.instance != null) MessageHud.instance.ShowMessage(type, msg, amount, icon);
+    }
 
     public void Update()
     {

@@ -1,5 +1,5 @@
 // Stand-in for Unity's object model: objects, game objects, components, transforms, the lifecycle
-// messages (Awake, OnEnable, Start, Update, FixedUpdate, LateUpdate, OnDisable, OnDestroy),
+// messages (Awake, OnEnable, Start, Update, FixedUpdate, LateUpdate, OnPreRender beside a camera, OnDisable, OnDestroy),
 // Invoke and coroutines, and a tick that the host drives. No renderer and no physics engine.
 using System;
 using System.Collections;
@@ -645,7 +645,7 @@ namespace UnityEngine
 
         internal static void Later(float delay, Action action) => later.Add((Time.time + delay, action));
 
-        /// <summary>Runs one frame: Start, FixedUpdate, Update, due invokes and coroutines, LateUpdate.</summary>
+        /// <summary>Runs one frame: Start, FixedUpdate, Update, due invokes and coroutines, LateUpdate, then the cameras render.</summary>
         public static void Tick(float deltaTime = 0.02f)
         {
             Time.deltaTime = deltaTime;
@@ -672,6 +672,12 @@ namespace UnityEngine
             foreach (Behaviour b in behaviours)
                 if (b.isActiveAndEnabled)
                     Messages.Send(b, "LateUpdate");
+
+            // Each enabled camera renders the frame: the scripts beside it hear OnPreRender first.
+            foreach (Camera camera in behaviours.OfType<Camera>())
+                if (camera.isActiveAndEnabled)
+                    foreach (MonoBehaviour mb in camera.GetComponents<MonoBehaviour>())
+                        if (mb.isActiveAndEnabled) Messages.Send(mb, "OnPreRender");
 
             foreach (var item in later.Where(l => l.Due <= Time.time).ToArray())
             {
