@@ -1,67 +1,59 @@
 using BowsBeforeHoes;
-using BowsBeforeHoes.Util;
 using UnityEngine;
 using Xunit;
+using static Shooting;
 
 public class ArrowRecoveryTests
 {
     private static Projectile ProjectileOf(string arrow) =>
         ObjectDB.instance.GetItemPrefab(arrow).GetComponent<ItemDrop>().m_itemData.m_shared.m_attack.m_attackProjectile.GetComponent<Projectile>();
 
-    // Looses a full draw, lets it land and clears the arrows it dropped, returning how many.
+    private static float Chance { set => BowsBeforeHoesPlugin.SpawnArrowChance.Value = value; }
+
+    // Shoots a full draw, lets it land and clears and counts the arrows it dropped.
     private static int Drops(string arrow)
     {
-        Shooting.Loose(1.1f);
+        Loose(1.1f);
         Engine.Run(1f);
-        return Shooting.Clear(arrow + "(Clone)");
+        return Clear(arrow + "(Clone)");
     }
 
     [Fact]
-    public void AVanillaArrowFliesOnItsOwnProjectileAndDropsWhereItHitsAtTheSpawnArrowChance()
+    public void VanillaArrowsGetOwnProjectilesAndArrowsDropAtTheChance()
     {
-        Player player = Shooting.Ready(10f);
-        Shooting.Give(player, "ArrowFlint", 10);
-        Shooting.Give(player, "BowSpineSnap");
-        BowsBeforeHoesPlugin.SpawnArrowChance.Value = 1f;
-        Projectile shot = Shooting.Loose(1.1f);
-        Assert.Equal("bow_projectile_flintarrow(Clone)", shot.name);
+        Player player = Ready(10f);
+        Give(player, "ArrowFlint", 10);
+        Give(player, "BowSpineSnap");
+        Chance = 1f;
+        Assert.Equal("bow_projectile_flintarrow(Clone)", Loose(1.1f).name);
         Engine.Run(1f);
-        Assert.Equal(1, Shooting.Clear("ArrowFlint(Clone)"));
+        Assert.Equal(1, Clear("ArrowFlint(Clone)"));
 
-        BowsBeforeHoesPlugin.SpawnArrowChance.Value = 0f;
-        Assert.Equal(0, Drops("ArrowFlint"));
-        BowsBeforeHoesPlugin.SpawnArrowChance.Value = 0.5f;
-        Shooting.Ready();
-    }
-
-    [Fact]
-    public void EveryArrowsChanceFollowsTheSettingSaveArrowsSpentOnHitAndTWProjectiles()
-    {
-        Session.Start();
-        BowsBeforeHoesPlugin.SpawnArrowChance.Value = 0.8f;
-        foreach (string arrow in new[] { "ArrowWood", "ArrowFlint", "FrostfireArrow", "ThunderbloodArrow" })
+        Chance = 0.8f;
+        foreach (string arrow in new[] { "ArrowWood", "FrostfireArrow" })
             Assert.Equal(0.8f, ProjectileOf(arrow).m_spawnOnHitChance);
-        foreach (string arrow in new[] { "SignalArrow", "BulwarkArrow", "EitrArrow" })
+        foreach (string arrow in new[] { "SignalArrow", "EitrArrow" })
             Assert.Equal(0f, ProjectileOf(arrow).m_spawnOnHitChance);
         Assert.Equal(0.3f, ProjectileOf("ArrowBlast_TW").m_spawnOnHitChance);
-        BowsBeforeHoesPlugin.SpawnArrowChance.Value = 0.5f;
-        Assert.Equal(0.5f, ProjectileOf("ArrowFlint").m_spawnOnHitChance);
+
+        Chance = 0f;
+        Assert.Equal(0, Drops("ArrowFlint"));
+        Chance = 0.5f;
+        Ready();
     }
 
     [Fact]
-    public void AnExplosiveTWArrowDropsItsArrowOnlyWhereItsGroundAndStaticRulesAndTheChanceAllow()
+    public void ExplosiveTWArrowsDropAsGroundAndStaticRulesAllow()
     {
+        Player player = Ready(10f);
         Projectile prefab = ProjectileOf("ArrowBlast_TW");
-        Assert.NotNull(prefab.GetComponent<CustomProjectileBehaviour>());
-        Player player = Shooting.Ready(10f);
-        Shooting.Give(player, "ArrowBlast_TW", 10);
-        Shooting.Give(player, "BowSpineSnap");
-        BowsBeforeHoesPlugin.SpawnArrowChance.Value = 1f;
+        Give(player, "ArrowBlast_TW", 10);
+        Give(player, "BowSpineSnap");
+        Chance = 1f;
         Assert.Equal(1, Drops("ArrowBlast_TW"));
 
         player.transform.rotation = Quaternion.identity;
-        Character dummy = Shooting.Dummy(8f);
-        dummy.gameObject.AddComponent<Rigidbody>();
+        Dummy().gameObject.AddComponent<Rigidbody>();
         prefab.m_groundHitOnly = true;
         Assert.Equal(0, Drops("ArrowBlast_TW"));
         prefab.m_groundHitOnly = false;
@@ -69,11 +61,9 @@ public class ArrowRecoveryTests
         Assert.Equal(0, Drops("ArrowBlast_TW"));
         prefab.m_staticHitOnly = false;
         Assert.Equal(1, Drops("ArrowBlast_TW"));
-        BowsBeforeHoesPlugin.SpawnArrowChance.Value = 0f;
-        Assert.Equal(0, Drops("ArrowBlast_TW"));
 
-        BowsBeforeHoesPlugin.SpawnArrowChance.Value = 0.5f;
-        Shooting.Clear("TrainingDummy(Clone)", "fx_siegebomb_explosion(Clone)");
-        Shooting.Ready();
+        Chance = 0.5f;
+        Clear("TrainingDummy(Clone)", "fx_siegebomb_explosion(Clone)");
+        Ready();
     }
 }

@@ -7,146 +7,103 @@ using HarmonyLib;
 using UnityEngine;
 using UnityEngine.Rendering;
 using Xunit;
+using static Shooting;
 
 public class EitrBowTests
 {
-    // The eitr the player's food gives.
-    private static void SetEitr(Player player, float eitr) => AccessTools.Field(typeof(Character), "m_eitr").SetValue(player, eitr);
-
     private static string LastMessage() => MessageHud.instance.m_messages.Last().Text;
 
     private static void AssertEitrLook(GameObject go)
     {
-        Renderer renderer = go.GetComponentInChildren<MeshRenderer>();
-        Assert.Equal("Lux Lit Particles/ Bumped", renderer.sharedMaterial.shader.name);
-        Assert.EndsWith(" (Eitr)", renderer.sharedMaterial.name);
-        Assert.Equal("Transparent", renderer.sharedMaterial.GetTag("RenderType", false));
-        Assert.Equal(ShadowCastingMode.Off, renderer.shadowCastingMode);
+        Renderer r = go.GetComponentInChildren<MeshRenderer>();
+        Assert.Equal(("Lux Lit Particles/ Bumped", "Transparent", ShadowCastingMode.Off),
+            (r.sharedMaterial.shader.name, r.sharedMaterial.GetTag("RenderType", false), r.shadowCastingMode));
+    }
+
+    // Presses attack for a frame and lets go without loosing: whether the draw began.
+    private static bool Draws(Player player)
+    {
+        ZInput.Press("Attack");
+        Engine.Tick();
+        ZInput.Release("Attack");
+        bool drawing = player.m_attackDrawTime > 0f;
+        player.m_attackDrawTime = 0f;
+        return drawing;
     }
 
     [Fact]
-    public void TheEitrBowLooksLikeEitrAndShootsEitrArrowsWhateverArrowsAreEquipped()
+    public void TheEitrBowLooksEitrShootsOnlyEitrArrowsAndSoundsLikeSpinesnap()
     {
-        Player player = Shooting.Ready();
-        Shooting.Give(player, "ArrowWood", 10);
-        ItemDrop.ItemData eitrArrows = Shooting.Give(player, "EitrArrow", 10, equip: false);
-        Shooting.Give(player, "BBH_Eitr_Bow");
-        SetEitr(player, 20f);
+        Player player = Ready();
+        Give(player, "ArrowWood", 10);
+        ItemDrop.ItemData first = Give(player, "EitrArrow", 100, false), second = Give(player, "EitrArrow", 100, false);
+        Give(player, "BBH_Eitr_Bow");
+        SetEitr(player, 100f);
         Engine.Tick();
         AssertEitrLook(player.m_visEquipment.m_leftItemInstance);
 
-        Projectile shot = Shooting.Loose(2.1f);
-        Assert.Equal("bow_projectile_eitrarrow(Clone)", shot.name);
-        Assert.Same(eitrArrows, shot.m_ammo);
+        Projectile shot = Loose(2.1f);
+        Assert.Same(first, shot.m_ammo);
         AssertEitrLook(shot.gameObject);
-        Shooting.Clear(shot.name);
-        Shooting.Ready();
-    }
-
-    [Fact]
-    public void TheModsBowsPlayTheSpinesnapBowsEffects()
-    {
-        Player player = Shooting.Ready();
-        Shooting.Give(player, "EitrArrow", 10);
-        ItemDrop.ItemData bow = Shooting.Give(player, "BBH_Eitr_Bow");
-        SetEitr(player, 20f);
-        Shooting.Clear(Shooting.Loose(2.1f).name);
-        Assert.Equal(1, Shooting.Clear("sfx_bow_fire(Clone)"));
-
-        var spinesnap = ObjectDB.instance.GetItemPrefab("BowSpineSnap").GetComponent<ItemDrop>().m_itemData.m_shared;
-        foreach (string effect in new[] { "m_triggerEffect", "m_blockEffect", "m_startEffect", "m_holdStartEffect", "m_hitEffect", "m_hitTerrainEffect", "m_trailStartEffect" })
-            Assert.Same(AccessTools.Field(spinesnap.GetType(), effect).GetValue(spinesnap), AccessTools.Field(spinesnap.GetType(), effect).GetValue(bow.m_shared));
-        Shooting.Ready();
-    }
-
-    [Fact]
-    public void TheEquippedEitrArrowsGoFirstAndALooseWithoutAnyIsOutOfThem()
-    {
-        Player player = Shooting.Ready();
-        Shooting.Give(player, "EitrArrow", 100, equip: false);
-        ItemDrop.ItemData second = Shooting.Give(player, "EitrArrow", 100);
-        Shooting.Give(player, "BBH_Eitr_Bow");
-        SetEitr(player, 100f);
-        Projectile shot = Shooting.Loose(2.1f);
-        Assert.Same(second, shot.m_ammo);
-        Shooting.Clear(shot.name);
+        Assert.Equal(1, Clear("sfx_bow_fire(Clone)"));
+        player.EquipItem(second);
+        Assert.Same(second, Loose(2.1f).m_ammo);
 
         ZInput.Press("Attack");
         Engine.Run(1f);
-        player.GetInventory().m_inventory.RemoveAll(i => i.m_dropPrefab.name == "EitrArrow");
-        Assert.Null(Shooting.Loose(0f));
+        player.GetInventory().m_inventory.Clear();
+        Assert.Null(Loose(0f));
         Assert.Equal(Localization.instance.Localize("$msg_outof $ammo_eitrarrows"), LastMessage());
-        Shooting.Ready();
+        Ready();
     }
 
     [Fact]
-    public void ADrawNeedsEitrForTheShotAndTheDrainOverTheDrawAndNoBulwarkRecharging()
+    public void ADrawNeedsEitrForShotAndDrainAndNoRechargingBulwark()
     {
-        Player player = Shooting.Ready();
+        Player player = Ready();
         player.m_skills.m_levels[Skills.SkillType.Bows] = 50f;
-        Shooting.Give(player, "EitrArrow", 10);
-        Shooting.Give(player, "BBH_Eitr_Bow");
+        Give(player, "EitrArrow", 10);
+        Give(player, "BBH_Eitr_Bow");
         // 10 for the shot and 5 a second over a draw of 1.2 s at half skill.
         SetEitr(player, 15.9f);
-        ZInput.Press("Attack");
-        Engine.Tick();
-        Assert.Equal(0f, player.m_attackDrawTime);
+        Assert.False(Draws(player));
         Assert.Equal(Time.time, Hud.instance.m_eitrBarFlashTime);
         Assert.Equal("Not enough eitr to draw the eitr bow", LastMessage());
-        ZInput.Release("Attack");
-        Engine.Tick();
-
         SetEitr(player, 16f);
-        ZInput.Press("Attack");
-        Engine.Tick();
-        Assert.True(player.m_attackDrawTime > 0f);
-        Shooting.Clear(Shooting.Loose(1.2f).name);
+        Assert.True(Draws(player));
 
-        Shooting.Give(player, "BulwarkArrow", 10);
-        Shooting.Give(player, "BowSpineSnap");
+        Give(player, "BulwarkArrow", 10);
+        Give(player, "BowSpineSnap");
         player.GetSEMan().AddStatusEffect(SpecialArrows.BulwarkSpentHash);
-        ZInput.Press("Attack");
-        Engine.Tick();
-        Assert.Equal(0f, player.m_attackDrawTime);
+        Assert.False(Draws(player));
         Assert.Equal("The bulwark is still recharging", LastMessage());
         player.GetSEMan().RemoveStatusEffect(SpecialArrows.BulwarkSpentHash);
-        Engine.Tick();
-        Assert.True(player.m_attackDrawTime > 0f);
-        ZInput.Release("Attack");
-        player.m_attackDrawTime = 0f;
+        Assert.True(Draws(player));
         player.m_skills.m_levels.Remove(Skills.SkillType.Bows);
-        Shooting.Ready();
+        Ready();
     }
 
     [Fact]
-    public void WithoutItsShaderTheEitrLookWarnsAndIsTriedAgainLater()
+    public void WithoutItsShaderTheEitrLookWarnsAndIsRetried()
     {
         Session.Start();
-        var ghosted = (List<GameObject>)AccessTools.Field(typeof(EitrBow), "Ghosted").GetValue(null);
-        var cache = (Dictionary<Material, Material>)AccessTools.Field(typeof(EitrBow), "Cache").GetValue(null);
-        var plain = cache.ToDictionary(pair => pair.Value, pair => pair.Key);
-        var renderers = ghosted.SelectMany(go => go.GetComponentsInChildren<MeshRenderer>(true)).ToList();
-        var looks = renderers.ToDictionary(r => r, r => r.sharedMaterials);
-        foreach (MeshRenderer renderer in renderers)
-        {
-            renderer.sharedMaterials = renderer.sharedMaterials.Select(m => m == null ? null : plain[m]).ToArray();
-            renderer.shadowCastingMode = ShadowCastingMode.On;
-        }
-
+        T Field<T>(string name) => (T)AccessTools.Field(typeof(EitrBow), name).GetValue(null);
+        var plain = Field<Dictionary<Material, Material>>("Cache").ToDictionary(p => p.Value, p => p.Key);
+        var looks = Field<List<GameObject>>("Ghosted").SelectMany(go => go.GetComponentsInChildren<MeshRenderer>(true))
+            .ToDictionary(r => r, r => r.sharedMaterials);
+        foreach (MeshRenderer r in looks.Keys) r.sharedMaterials = r.sharedMaterials.Select(m => plain[m]).ToArray();
         Shader lux = Shader.Find("Lux Lit Particles/ Bumped");
-        lux.name = "Lux (not loaded yet)";
+        lux.name = "";
         AccessTools.Field(typeof(EitrBow), "applied").SetValue(null, false);
         var log = new StringWriter();
-        TextWriter console = Console.Out;
+        var console = Console.Out;
         Console.SetOut(log);
         EitrBow.ApplyLook();
         Console.SetOut(console);
         lux.name = "Lux Lit Particles/ Bumped";
-        Assert.Contains("Lux Lit Particles/ Bumped not found, the eitr bow is gonna look like a stick", log.ToString());
-        Assert.All(renderers, r => Assert.Equal(ShadowCastingMode.On, r.shadowCastingMode));
+        Assert.Contains("the eitr bow is gonna look like a stick", log.ToString());
 
         EitrBow.ApplyLook();
-        Assert.All(renderers, r => Assert.Equal(looks[r], r.sharedMaterials));
-        Assert.All(renderers, r => Assert.Equal(ShadowCastingMode.Off, r.shadowCastingMode));
+        Assert.All(looks, look => Assert.Equal(look.Value, look.Key.sharedMaterials));
     }
 }

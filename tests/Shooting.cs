@@ -1,14 +1,15 @@
-// Readies the local player, hands out and equips items, draws and looses the bow with the attack
-// button, and clears what the shots left in the world.
+// Readies the player, hands out items, shoots with the attack button and clears what shots leave.
 using System.Linq;
+using HarmonyLib;
 using UnityEngine;
 
 internal static class Shooting
 {
-    /// <summary>The player at the origin, facing along z and pitched down by the degrees, unarmed, with an empty bag.</summary>
+    // The player at the origin facing along z, pitched down, unarmed, with no items and no eitr.
     internal static Player Ready(float pitch = 0f)
     {
         Player player = Session.Start();
+        SetEitr(player, 0f);
         player.UnequipAllItems();
         player.GetInventory().m_inventory.Clear();
         player.transform.position = Vector3.zero;
@@ -16,7 +17,9 @@ internal static class Shooting
         return player;
     }
 
-    /// <summary>Puts the items in the bag and equips the stack they went to.</summary>
+    // The eitr the player's food gives.
+    internal static void SetEitr(Player player, float eitr) => AccessTools.Field(typeof(Character), "m_eitr").SetValue(player, eitr);
+
     internal static ItemDrop.ItemData Give(Player player, string name, int amount = 1, bool equip = true)
     {
         player.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(name), amount);
@@ -25,33 +28,25 @@ internal static class Shooting
         return item;
     }
 
-    /// <summary>Holds attack for the seconds, lets go, and returns the projectile that flew off, if any.</summary>
+    // Draws for the seconds, lets go and returns the projectile that flew, if any.
     internal static Projectile Loose(float draw)
     {
         ZInput.Press("Attack");
         Engine.Run(draw);
         ZInput.Release("Attack");
-        var before = Object.FindObjectsOfType<Projectile>().ToHashSet();
+        var before = Object.FindObjectsOfType<Projectile>();
         Engine.Tick();
-        return Object.FindObjectsOfType<Projectile>().FirstOrDefault(p => !before.Contains(p));
+        return Object.FindObjectsOfType<Projectile>().Except(before).FirstOrDefault();
     }
 
-    /// <summary>Destroys the spawned objects of those names and returns how many there were.</summary>
+    // Destroys the objects of those names and counts them.
     internal static int Clear(params string[] names)
     {
-        GameObject[] found = Object.FindObjectsOfType<Transform>().Select(t => t.gameObject)
-            .Where(go => names.Contains(go.name)).ToArray();
-        foreach (GameObject go in found) Object.Destroy(go);
+        var found = Object.FindObjectsOfType<Transform>().Where(t => names.Contains(t.name)).ToArray();
+        foreach (Transform t in found) Object.Destroy(t.gameObject);
         return found.Length;
     }
 
-    /// <summary>A training dummy standing that far ahead, with plenty of health.</summary>
-    internal static Character Dummy(float distance)
-    {
-        var dummy = Object.Instantiate(ZNetScene.instance.GetPrefab("TrainingDummy"), new Vector3(0f, 0f, distance), Quaternion.identity)
-            .GetComponent<Character>();
-        dummy.m_health = 1000f;
-        dummy.SetHealth(1000f);
-        return dummy;
-    }
+    internal static Character Dummy() =>
+        Object.Instantiate(ZNetScene.instance.GetPrefab("TrainingDummy"), Vector3.forward * 8f, Quaternion.identity).GetComponent<Character>();
 }
