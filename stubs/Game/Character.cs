@@ -1,4 +1,4 @@
-// Stand-in for the game's creatures: health, eitr, damage, status effects, skills, factions and the list of living characters.
+// Stand-in for the game's creatures: health, eitr, jumping and falling, damage, status effects, skills, factions and the list of living characters.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -21,6 +21,8 @@ public partial class Character
     public float m_maxEitr;
     public float m_maxAirAltitude;
     public bool m_onGround = true;
+    public float m_jumpForce = 8f;
+    public float m_maxFallSpeed = 20f;
     public bool m_crouchToggled;
 
     public ZNetView m_nview;
@@ -50,6 +52,30 @@ public partial class Character
     private void FixedUpdate()
     {
         if (!m_dead) m_seman.Update(Time.deltaTime);
+        if (!m_onGround && m_body != null) UpdateFall(Time.deltaTime);
+    }
+
+    // Leaves the ground upwards; gravity then brings the body back down.
+    public void Jump()
+    {
+        if (!m_onGround || m_body == null) return;
+        m_onGround = false;
+        m_body.velocity = Vector3.up * m_jumpForce;
+    }
+
+    // Falls no faster than the status effects allow, until the body reaches the ground height.
+    private void UpdateFall(float dt)
+    {
+        float maxFall = m_maxFallSpeed;
+        foreach (StatusEffect effect in m_seman.GetStatusEffects()) effect.ModifyMaxFallSpeed(m_maxFallSpeed, ref maxFall);
+        Vector3 vel = m_body.velocity;
+        vel.y = Mathf.Max(vel.y - 20f * dt, -maxFall);
+        Vector3 p = transform.position + vel * dt;
+        float ground = ZoneSystem.instance != null ? ZoneSystem.instance.GetGroundHeight(p) : 0f;
+        m_onGround = p.y <= ground;
+        if (m_onGround) (p.y, vel) = (ground, Vector3.zero);
+        m_body.velocity = vel;
+        transform.position = p;
     }
 
     public static List<Character> GetAllCharacters() => s_characters;

@@ -1,4 +1,4 @@
-// Stand-in for the game's player: the local player, input handling, the hotbar, the walk toggle, dodging, auto pickup, build mode and loading a save.
+// Stand-in for the game's player: the local player, input handling, the hotbar, the walk toggle, jumping, dodging, auto pickup, build mode and loading a save.
 using System.Linq;
 using UnityEngine;
 
@@ -77,6 +77,7 @@ public partial class Player
         m_moveDir = movedir;
         m_crouchToggled = crouch;
         m_blocking = blockHold;
+        if (jump) Jump();
         UpdateAttack(attack, attackHold, blockHold, Time.deltaTime);
     }
 
