@@ -120,7 +120,7 @@ public class PerkTests : IDisposable
     {
         Wear(Runed, 4);
         SpawnArrowChance.Value = 0.75f;
-        UnityEngine.Random.InitState(3);
+        UnityEngine.Random.InitState(2);
         Dummy(0f, 10f);
         Shoot();
         Engine.Run(1f);
