@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using BowsBeforeHoes;
 using BowsBeforeHoes.Managers;
 using BowsBeforeHoes.Util;
@@ -55,6 +56,7 @@ public class PerkTests : IDisposable
         return UnityEngine.Object.FindObjectsOfType<Projectile>().Where(p => !before.Contains(p)).ToList();
     }
 
+    // The prefab, or a plain wall for "", at the place; destroyed after the test.
     private GameObject Spawn(string prefab, float x, float z, float y = 0f)
     {
         GameObject go = prefab == "" ? new GameObject("Wall", typeof(BoxCollider)) : UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab(prefab));
@@ -67,12 +69,25 @@ public class PerkTests : IDisposable
 
     private static int Arrows(string name = "Flint arrow") => P.GetInventory().CountItems(name);
 
+    // Arrows lying in the world.
     private static int Dropped() => UnityEngine.Object.FindObjectsOfType<ItemDrop>().Count(d => d.name.Contains("Arrow"));
+
+    // The tooltip of the first slot of the bag, as the open inventory shows it.
+    private static string Tooltip()
+    {
+        ZInput.Press("Inventory");
+        Engine.Tick();
+        ZInput.Release("Inventory");
+        string text = InventoryGui.instance.m_playerGrid.m_elements[0].m_tooltip.m_text;
+        InventoryGui.instance.Hide();
+        return text;
+    }
 
     public void Dispose()
     {
         ZInput.Release("Attack");
         ZInput.Release("Crouch");
+        ZInput.Release("Jump");
         P.UnequipAllItems();
         P.GetInventory().m_inventory.Clear();
         P.GetSEMan().RemoveStatusEffect(SpecialArrows.PoiseHash);
@@ -83,16 +98,6 @@ public class PerkTests : IDisposable
             UnityEngine.Object.Destroy(c.gameObject);
         spawned.ForEach(go => UnityEngine.Object.Destroy(go));
         Engine.Tick();
-    }
-
-    private static string Tooltip()
-    {
-        ZInput.Press("Inventory");
-        Engine.Tick();
-        ZInput.Release("Inventory");
-        string text = InventoryGui.instance.m_playerGrid.m_elements[0].m_tooltip.m_text;
-        InventoryGui.instance.Hide();
-        return text;
     }
 
     [Fact]
@@ -273,14 +278,15 @@ public class PerkTests : IDisposable
     {
         Player p = Wear(Eitr);
         p.m_maxEitr = 100f;
-        AccessTools.Field(typeof(Character), "m_eitr").SetValue(p, 58f);
+        FieldInfo eitr = AccessTools.Field(typeof(Character), "m_eitr");
+        eitr.SetValue(p, 58f);
         Shoot();
         Shoot();
         Assert.Equal((42f, 50), (p.GetEitr(), Arrows()));
         Shoot();
         Assert.Equal((42f, 49), (p.GetEitr(), Arrows()));
 
-        AccessTools.Field(typeof(Character), "m_eitr").SetValue(p, 100f);
+        eitr.SetValue(p, 100f);
         Fill(SpecialArrows.Signal);
         Shoot();
         Assert.Equal((100f, 49), (p.GetEitr(), Arrows("$item_signalarrow")));
