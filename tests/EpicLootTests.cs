@@ -20,6 +20,7 @@ public class EpicLootTests : IDisposable
 
     private readonly Player player = Session.Start();
     private readonly ItemDrop.ItemData quiver;
+    private readonly Vector3 mouse = Input.mousePosition;
 
     public EpicLootTests()
     {
@@ -33,6 +34,7 @@ public class EpicLootTests : IDisposable
         player.UnequipItem(quiver);
         player.GetInventory().m_inventory.Clear();
         InventoryGui.instance.Hide();
+        Input.mousePosition = mouse;
         LootRoller.Config = new LootConfig();
         if (Chainloader.PluginInfos.Remove(EpicLootCompat.Guid, out PluginInfo epicLoot)) UnityEngine.Object.Destroy(epicLoot.Instance);
         Harmony harmony = BowsBeforeHoesPlugin.Context._harmony;
@@ -67,8 +69,8 @@ public class EpicLootTests : IDisposable
 
         Assert.True(EpicLoot.EpicLoot.CanBeMagicItem(quiver));
         Assert.Contains(quiver, player.GetEquipment());
-        string tooltip = Localization.instance.Localize(quiver.GetTooltip()) + "\n\n" + QuiverContainerGui.OpenPrompt() + Hint.Replace("$KEY_Use", "LeftAlt + $KEY_Use");
-        Assert.Equal(tooltip, Element().m_tooltip.m_text);
+        string tooltip = quiver.GetTooltip() + "\n\n" + QuiverContainerGui.OpenPrompt() + Hint.Replace("$KEY_Use", "LeftAlt + $KEY_Use");
+        Assert.Equal(Localization.instance.Localize(tooltip), Element().m_tooltip.m_text);
     }
 
     [Fact]

@@ -72,6 +72,7 @@ public partial class HitData
     public float m_backstabBonus = 1f;
     public int m_statusEffectHash;
     public Skills.SkillType m_skill;
+    public float m_skillLevel;
     public int m_toolTier;
     public Vector3 m_point;
     public Vector3 m_dir;
@@ -142,13 +143,14 @@ public partial class Attack
         return true;
     }
 
-    // Pays the ammo and fires at the character's current draw.
+    // Pays the ammo, plays the weapon's trigger effect and fires at the character's current draw.
     public bool Start(Humanoid character, ItemDrop.ItemData weapon)
     {
         m_character = character;
         m_weapon = weapon;
         if (!UseAmmo(out _))
             return false;
+        weapon.m_shared.m_triggerEffect.Create(character.transform.position, character.transform.rotation, character.transform);
         m_attackDrawPercentage = m_bowDraw ? character.GetAttackDrawPercentage() : 0f;
         FireProjectileBurst();
         return true;
@@ -275,6 +277,12 @@ public partial class Projectile : IProjectile
                 return;
             }
         }
+        if (ZoneSystem.instance != null && to.y < ZoneSystem.instance.m_waterLevel)
+        {
+            transform.position = to;
+            OnHit(null, to, true, Vector3.up);
+            return;
+        }
         Vector3 step = to - from;
         if (step != Vector3.zero && Physics.Raycast(from, step, out RaycastHit hit, step.magnitude)
             && (m_owner == null || FindHitObject(hit.collider) != m_owner.gameObject))
@@ -298,6 +306,8 @@ public partial class Projectile : IProjectile
         if (go != null && !water)
             Damage(go, hitPoint);
         SpawnOnHit(go, collider);
+        if (collider != null && collider.GetComponent<ArcheryTarget>() is { } target)
+            target.OnHit(this);
         m_onHit?.Invoke(collider, hitPoint, water);
     }
 
@@ -443,7 +453,7 @@ public partial class Aoe : IProjectile
         HitData hit = new()
         {
             m_damage = m_damage, m_pushForce = m_attackForce, m_skill = m_skill, m_toolTier = m_toolTier,
-            m_point = point, m_dir = (point - transform.position).normalized, m_attacker = m_owner
+            m_skillLevel = m_owner != null ? m_owner.GetSkillLevel(m_skill) : 0f, m_point = point, m_dir = (point - transform.position).normalized, m_attacker = m_owner
         };
         string effect = target != null && target.IsBoss() && !string.IsNullOrEmpty(m_statusEffectIfBoss) ? m_statusEffectIfBoss : m_statusEffect;
         if (!string.IsNullOrEmpty(effect))

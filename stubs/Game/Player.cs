@@ -1,4 +1,4 @@
-// Stand-in for the game's player: the local player, input handling, the hotbar, dodging, auto pickup, build mode and loading a save.
+// Stand-in for the game's player: the local player, input handling, the hotbar, the walk toggle, jumping, dodging, auto pickup, build mode and loading a save.
 using System.Linq;
 using UnityEngine;
 
@@ -42,8 +42,12 @@ public partial class Player
 
     public override float GetSkillLevel(Skills.SkillType skill) => m_skills != null ? m_skills.GetSkillLevel(skill) : 0f;
 
-    public override void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null) =>
-        Debug.Log($"[{type}] {msg}" + (amount > 0 ? $" x{amount}" : ""));
+    // The local player's messages show on the HUD; others are only logged.
+    public override void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
+    {
+        if (this == m_localPlayer && MessageHud.instance != null) MessageHud.instance.ShowMessage(type, msg, amount, icon);
+        else Debug.Log($"[{type}] {msg}" + (amount > 0 ? $" x{amount}" : ""));
+    }
 
     public void Update()
     {
@@ -56,6 +60,7 @@ public partial class Player
                     UseHotbarItem(i);
 
             if (ZInput.GetButtonDown("Dodge")) m_queuedDodge = true;
+            if (ZInput.GetButtonDown("ToggleWalk")) SetWalk(!GetWalk());
 
             SetControls(Vector3.zero,
                 ZInput.GetButtonDown("Attack"), ZInput.GetButton("Attack"),
@@ -76,6 +81,7 @@ public partial class Player
         m_moveDir = movedir;
         m_crouchToggled = crouch;
         m_blocking = blockHold;
+        if (jump) Jump();
         UpdateAttack(attack, attackHold, blockHold, Time.deltaTime);
     }
 
@@ -114,7 +120,8 @@ public partial class Player
     {
         if (IsTeleporting()) return;
         foreach (ItemDrop drop in UnityEngine.Object.FindObjectsOfType<ItemDrop>())
-            if (drop != null && Vector3.Distance(drop.transform.position, transform.position) <= m_autoPickupRange)
+            if (drop != null && Vector3.Distance(drop.transform.position, transform.position) <= m_autoPickupRange
+                && m_inventory.CanAddItem(drop.m_itemData))
                 Pickup(drop.gameObject);
     }
 
