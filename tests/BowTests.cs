@@ -202,7 +202,8 @@ public class BowTests
             Engine.Tick();
             Assert.False(player.m_blocking);
             Input.SetKey(KeyCode.Mouse1, false);
-            Engine.Tick();
+            // The HUD's zoom and the player's controls may update in either order within a frame.
+            Engine.Run(0.04f);
             Assert.True(player.m_blocking);
         }
         finally
