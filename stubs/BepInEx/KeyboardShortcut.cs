@@ -19,7 +19,6 @@ public sealed class KeyboardShortcut
     }
 
     public KeyCode MainKey { get; }
-    public IEnumerable<KeyCode> Modifiers => modifiers;
 
     /// <summary>"" for no key; otherwise the key names joined by " + ", main key first.</summary>
     public string Serialize() =>

@@ -18,8 +18,6 @@ public partial class EffectList
 
     public EffectData[] m_effectPrefabs = Array.Empty<EffectData>();
 
-    public bool HasEffects() => m_effectPrefabs != null && m_effectPrefabs.Any(e => e != null && e.m_enabled && e.m_prefab != null);
-
     // Instantiates every enabled prefab of the given variant; attached ones follow the parent, scaled ones take the scale.
     public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1f, int variant = -1, ZDOID ownerID = default)
     {

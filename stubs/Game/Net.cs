@@ -37,8 +37,6 @@ public partial struct ZDOID : IEquatable<ZDOID>
         ID = id;
     }
 
-    public bool IsNone() => UserID == 0 && ID == 0;
-
     public bool Equals(ZDOID other) => UserID == other.UserID && ID == other.ID;
 
     public override bool Equals(object obj) => obj is ZDOID other && Equals(other);
@@ -147,8 +145,6 @@ public partial class ZNetView
 
     public bool IsOwner() => m_zdo != null && m_zdo.IsOwner();
 
-    public void ClaimOwnership() => m_zdo?.SetOwner(ZNet.GetUID());
-
     public void ResetZDO() => m_zdo = null;
 
     public void Register(string name, Action<long> f) => m_functions[name.GetStableHashCode()] = (sender, args) => f(sender);
@@ -158,11 +154,6 @@ public partial class ZNetView
     public void Register<T, U>(string name, Action<long, T, U> f) =>
         m_functions[name.GetStableHashCode()] = (sender, args) => f(sender, (T)args[0], (U)args[1]);
 
-    public void InvokeRPC(string method, params object[] parameters)
-    {
-        if (IsValid() && m_functions.TryGetValue(method.GetStableHashCode(), out var f))
-            f(ZNet.GetUID(), parameters);
-    }
 }
 
 public partial class ZPackage
@@ -240,25 +231,14 @@ public partial class ZPackage
 
     public int ReadInt() => m_reader.ReadInt32();
 
-    public uint ReadUInt() => m_reader.ReadUInt32();
-
-    public long ReadLong() => m_reader.ReadInt64();
-
     public float ReadSingle() => m_reader.ReadSingle();
 
     public bool ReadBool() => m_reader.ReadBoolean();
 
     public string ReadString() => m_reader.ReadString();
 
-    public byte[] ReadByteArray() => m_reader.ReadBytes(m_reader.ReadInt32());
-
-    public ZPackage ReadPackage() => new(ReadByteArray());
-
     public Vector2i ReadVector2i() => new(m_reader.ReadInt32(), m_reader.ReadInt32());
 
-    public Vector3 ReadVector3() => new(m_reader.ReadSingle(), m_reader.ReadSingle(), m_reader.ReadSingle());
-
-    public Quaternion ReadQuaternion() => new(m_reader.ReadSingle(), m_reader.ReadSingle(), m_reader.ReadSingle(), m_reader.ReadSingle());
 }
 
 public partial class ZSocket
@@ -291,16 +271,12 @@ public partial class ZRpc
         b.m_remote = a;
     }
 
-    public ZSocket GetSocket() => m_socket;
-
     public void Register(string name, Action<ZRpc> f) => m_functions[name.GetStableHashCode()] = (rpc, args) => f(rpc);
 
     public void Register<T>(string name, Action<ZRpc, T> f) => m_functions[name.GetStableHashCode()] = (rpc, args) => f(rpc, (T)args[0]);
 
     public void Register<T, U>(string name, Action<ZRpc, T, U> f) =>
         m_functions[name.GetStableHashCode()] = (rpc, args) => f(rpc, (T)args[0], (U)args[1]);
-
-    public void Unregister(string name) => m_functions.Remove(name.GetStableHashCode());
 
     public void Invoke(string method, params object[] parameters)
     {
@@ -370,8 +346,6 @@ public partial class ZNet
     }
 
     public static long GetUID() => m_sessionID;
-
-    public static ConnectionStatus GetConnectionStatus() => m_connectionStatus;
 
     public bool IsServer() => m_isServer;
 

@@ -48,8 +48,6 @@ public partial class ObjectDB
     public StatusEffect GetStatusEffect(int nameHash) =>
         m_StatusEffects.FirstOrDefault(se => se != null && se.name.GetStableHashCode() == nameHash);
 
-    public Recipe GetRecipe(ItemDrop.ItemData item) =>
-        m_recipes.FirstOrDefault(r => r != null && r.m_item != null && r.m_item.m_itemData.m_shared.m_name == item.m_shared.m_name);
 }
 
 public partial class ZNetScene

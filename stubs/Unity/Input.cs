@@ -122,10 +122,6 @@ namespace UnityEngine
         public static bool GetKeyDown(KeyCode key) => pressed.Contains(key);
         public static bool GetKeyUp(KeyCode key) => released.Contains(key);
 
-        public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
-
         // The host presses or releases a key; GetKeyDown/GetKeyUp report it until the frame ends.
         public static void SetKey(KeyCode key, bool down)
         {

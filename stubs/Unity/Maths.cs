@@ -80,8 +80,6 @@ namespace UnityEngine
             }
         }
 
-        public void Normalize() => this = normalized;
-
         public static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
 
         public static Vector3 Cross(Vector3 a, Vector3 b)
@@ -328,7 +326,6 @@ namespace UnityEngine
         }
 
         public static Color white => new(1f, 1f, 1f, 1f);
-        public static Color black => new(0f, 0f, 0f, 1f);
         public static Color clear => new(0f, 0f, 0f, 0f);
 
         public static Color Lerp(Color a, Color b, float t)

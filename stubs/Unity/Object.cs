@@ -516,8 +516,6 @@ namespace UnityEngine
 
         public void CancelInvoke(string methodName) => routines.RemoveAll(r => r.Method == methodName);
 
-        public bool IsInvoking(string methodName) => routines.Any(r => r.Method == methodName);
-
         public Coroutine StartCoroutine(IEnumerator routine)
         {
             var r = new Engine.Routine(null, routine, Time.time, -1f);
@@ -525,8 +523,6 @@ namespace UnityEngine
             Engine.Step(this, r);
             return r.Handle;
         }
-
-        public void StopCoroutine(Coroutine routine) => routines.RemoveAll(r => r.Handle == routine);
 
         public void StopAllCoroutines() => routines.RemoveAll(r => r.Method == null);
     }
@@ -598,9 +594,6 @@ namespace UnityEngine
         public static float time { get; internal set; }
         public static float deltaTime { get; internal set; } = 0.02f;
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float unscaledDeltaTime => deltaTime;
-        public static float unscaledTime => time;
-        public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; internal set; }
     }
 

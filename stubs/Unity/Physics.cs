@@ -13,14 +13,6 @@ namespace UnityEngine
         Collide
     }
 
-    public enum ForceMode
-    {
-        Force,
-        Acceleration,
-        Impulse,
-        VelocityChange
-    }
-
     public struct LayerMask
     {
         // Unity's built-in layers, then the game's that the plug-in names.
@@ -47,8 +39,6 @@ namespace UnityEngine
 
         public static int NameToLayer(string layerName) => Array.IndexOf(names, layerName);
 
-        public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? names[layer] ?? "" : "";
-
         public static int GetMask(params string[] layerNames)
         {
             int mask = 0;
@@ -74,21 +64,7 @@ namespace UnityEngine
 
     public class Rigidbody : Component
     {
-        [SerializeField] private float m_Mass = 1f;
-        [SerializeField] private bool m_IsKinematic;
         private Vector3 m_Velocity;
-
-        public float mass
-        {
-            get => m_Mass;
-            set => m_Mass = value;
-        }
-
-        public bool isKinematic
-        {
-            get => m_IsKinematic;
-            set => m_IsKinematic = value;
-        }
 
         // The body sits where its transform is.
         public Vector3 position
@@ -109,18 +85,6 @@ namespace UnityEngine
             set => m_Velocity = value;
         }
 
-        // Changes the velocity as one physics step of the force would; kinematic bodies ignore forces.
-        public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
-        {
-            if (m_IsKinematic) return;
-            m_Velocity += mode switch
-            {
-                ForceMode.Force => force / m_Mass * Time.fixedDeltaTime,
-                ForceMode.Acceleration => force * Time.fixedDeltaTime,
-                ForceMode.Impulse => force / m_Mass,
-                _ => force
-            };
-        }
     }
 
     public class Collider : Component
@@ -341,7 +305,6 @@ namespace UnityEngine
     {
         public const int IgnoreRaycastLayer = 1 << 2;
         public const int DefaultRaycastLayers = ~IgnoreRaycastLayer;
-        public const int AllLayers = ~0;
 
         public static bool queriesHitTriggers { get; set; } = true;
 

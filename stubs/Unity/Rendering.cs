@@ -83,12 +83,6 @@ namespace UnityEngine
             set => SetColor("_Color", value);
         }
 
-        public Texture? mainTexture
-        {
-            get => GetTexture("_MainTex");
-            set => SetTexture("_MainTex", value);
-        }
-
         // -1 (the default) means the shader's queue.
         public int renderQueue
         {
@@ -108,8 +102,6 @@ namespace UnityEngine
         public float GetFloat(string name) => floats.TryGetValue(name, out float v) ? v : 0f;
         public void SetColor(string name, Color value) => colors[name] = value;
         public Color GetColor(string name) => colors.TryGetValue(name, out Color c) ? c : Color.clear;
-        public void SetTexture(string name, Texture? value) => textures[name] = value;
-        public Texture? GetTexture(string name) => textures.TryGetValue(name, out Texture? t) ? t : null;
 
         public void EnableKeyword(string keyword)
         {
@@ -117,7 +109,6 @@ namespace UnityEngine
         }
 
         public void DisableKeyword(string keyword) => keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
 
         // An empty value removes the override.
         public void SetOverrideTag(string tag, string value)
@@ -454,13 +445,6 @@ namespace UnityEngine
 
     public class Camera : Behaviour
     {
-        [SerializeField] private float m_FieldOfView = 60f;
-
-        public float fieldOfView
-        {
-            get => m_FieldOfView;
-            set => m_FieldOfView = value;
-        }
     }
 
     public enum TextureFormat
@@ -487,7 +471,6 @@ namespace UnityEngine
 
         public int width { get; protected set; }
         public int height { get; protected set; }
-        public bool isReadable => readable;
 
         // Bilinear, clamped at the edges; u and v run 0..1 over the texture.
         internal Color Sample(float u, float v)

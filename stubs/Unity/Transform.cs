@@ -22,8 +22,6 @@ namespace UnityEngine
         }
 
         public Transform root => parentRaw == null ? this : parentRaw.root;
-        public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
         public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
 
         public void SetParent(Transform? p) => SetParent(p, true);
@@ -69,12 +67,6 @@ namespace UnityEngine
             set => rotation = Quaternion.Euler(value);
         }
 
-        public Vector3 localEulerAngles
-        {
-            get => localRotation.eulerAngles;
-            set => localRotation = Quaternion.Euler(value);
-        }
-
         public Vector3 lossyScale => parentRaw == null ? localScale : Vector3.Scale(parentRaw.lossyScale, localScale);
 
         public Vector3 forward => rotation * Vector3.forward;
@@ -96,8 +88,6 @@ namespace UnityEngine
 
         public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
 
-        public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
-
         public Transform? Find(string path)
         {
             Transform? current = this;
@@ -110,26 +100,6 @@ namespace UnityEngine
             return current;
         }
 
-        public bool IsChildOf(Transform other)
-        {
-            for (Transform? t = this; t != null; t = t.parentRaw)
-                if (t == other)
-                    return true;
-            return false;
-        }
-
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
-
-        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-
-        public int GetSiblingIndex() => parentRaw?.children.IndexOf(this) ?? 0;
-
-        public void SetSiblingIndex(int index)
-        {
-            if (parentRaw == null) return;
-            parentRaw.children.Remove(this);
-            parentRaw.children.Insert(Mathf.Clamp(index, 0, parentRaw.children.Count), this);
-        }
     }
 
     public class RectTransform : Transform

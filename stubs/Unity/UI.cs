@@ -15,8 +15,6 @@ namespace UnityEngine.Events
         [NonSerialized] private List<UnityAction> listeners = new();
 
         public void AddListener(UnityAction call) => (listeners ??= new()).Add(call);
-        public void RemoveListener(UnityAction call) => listeners?.Remove(call);
-        public void RemoveAllListeners() => listeners?.Clear();
 
         public void Invoke()
         {
@@ -57,13 +55,6 @@ namespace UnityEngine.UI
 
     public class Selectable : MonoBehaviour
     {
-        [SerializeField] private bool m_Interactable = true;
-
-        public bool interactable
-        {
-            get => m_Interactable;
-            set => m_Interactable = value;
-        }
     }
 
     public class Button : Selectable
