@@ -78,5 +78,8 @@ public class StartTests
         while (bag.AddItem(ObjectDB.instance.GetItemPrefab("ArrowWood"), 100)) { }
         Host.Run("bbh_arrowtest");
         Assert.Contains("No room for SignalArrow", World.Console.m_chatBuffer);
+        Host.Run("bbh_arrowtest clear");
+        bag.m_inventory.Clear();
+        BowsBeforeHoesPlugin.LogArrowEffects.Value = BowsBeforeHoesPlugin.Toggle.Off;
     }
 }
