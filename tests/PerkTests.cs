@@ -20,9 +20,7 @@ public class PerkTests : IDisposable
     // The player at the origin facing along z, wearing the quiver with 50 arrows in it and holding a bow.
     private static Player Wear(string quiver, int quality = 1, string arrows = "ArrowFlint")
     {
-        Player p = Session.Start();
-        p.transform.position = Vector3.zero;
-        p.transform.rotation = Quaternion.identity;
+        Player p = Shooting.Ready();
         ItemDrop.ItemData worn = Give(quiver);
         worn.m_quality = quality;
         p.EquipItem(worn);

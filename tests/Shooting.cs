@@ -5,10 +5,11 @@ using UnityEngine;
 
 internal static class Shooting
 {
-    // The player at the origin facing along z, pitched down, unarmed, with no items and no eitr.
+    // The player at the origin facing along z, pitched down, unarmed, with no items and no eitr; no shots in the air.
     internal static Player Ready(float pitch = 0f)
     {
         Player player = Session.Start();
+        foreach (Projectile shot in Object.FindObjectsOfType<Projectile>()) Object.Destroy(shot.gameObject);
         SetEitr(player, 0f);
         player.UnequipAllItems();
         player.GetInventory().m_inventory.Clear();
