@@ -34,6 +34,7 @@ public class SpecialArrowTests : IDisposable
         me.SetHealth(me.m_health);
         me.m_skills.m_levels.Clear();
         me.m_maxEitr = 0f;
+        me.UseEitr(100f);
         me.transform.position = Vector3.zero;
         me.transform.rotation = Quaternion.identity;
         ZoneSystem.instance.m_waterLevel = -10f;
