@@ -136,11 +136,11 @@ public class DummyItemDataThingy : ItemData
     }
 
     /// <summary>
-    /// Resizes an existing quiver's inventory to its default size; does nothing when the item holds no quiver data.
+    /// Resizes a quiver's inventory to its default size, making the inventory first when the quiver has none yet.
     /// </summary>
     public static void SyncSize(ItemDrop.ItemData? item)
     {
-        if (Get(item) is { } quiver) quiver.Resize(quiver.GetDefaultContainerSize());
+        if (Get(item, true) is { } quiver) quiver.Resize(quiver.GetDefaultContainerSize());
     }
 
     public bool Resize(Vector2i dimensions)

@@ -1,5 +1,6 @@
 using System;
 using BowsBeforeHoes;
+using BowsBeforeHoes.QuiverDisplay;
 using UnityEngine;
 using Xunit;
 using static BowsBeforeHoes.BowsBeforeHoesPlugin;
@@ -72,6 +73,42 @@ public class QuiverFillingTests : IDisposable
         Gui.DoCrafting(player);
         Assert.Equal(25, InQuiver(quiver, "Blood gold arrow"));
         Assert.Equal(0, InBag("Blood gold arrow"));
+    }
+
+    [Fact]
+    public void ANewQuiverTakesArrowsWornOrDroppedOnAndNoArrowIsLostOrCopied()
+    {
+        ItemDrop.ItemData worn = Give("BBH_Leather_Quiver"), quiver = Give("BBH_Runed_Quiver");
+        Player.m_localPlayer.EquipItem(worn);
+        Assert.Equal(3, Quiver.HotkeysGrid!.m_elements.Count);
+        Drop("ArrowFlint", 5);
+        Assert.Equal(5, InQuiver(worn, "Flint arrow"));
+
+        Tap("Inventory");
+        foreach (int amount in new[] { 20, 95 })
+        {
+            Click(Gui.m_playerGrid, Give("ArrowWood", amount).m_gridPos);
+            Click(Gui.m_playerGrid, quiver.m_gridPos);
+        }
+        Assert.Equal(115, InQuiver(quiver, "Wood arrow"));
+        Assert.Equal(0, InBag("Wood arrow"));
+        Assert.DoesNotContain(DummyItemDataThingy.Get(quiver)!.Inventory.m_inventory, i => i.m_stack == 0);
+
+        UseOn(quiver);
+        Click(Gui.m_containerGrid, new Vector2i(1, 0));
+        Click(Gui.m_playerGrid, quiver.m_gridPos);
+        Assert.Equal(115, InQuiver(quiver, "Wood arrow"));
+        Gui.CloseContainer();
+
+        var chest = new GameObject("Chest").AddComponent<Container>();
+        chest.GetInventory().AddItem(Prefab("ArrowWood"), 100);
+        Gui.Show(chest);
+        Engine.Tick();
+        Click(Gui.m_containerGrid, new Vector2i(0, 0));
+        Click(Gui.m_playerGrid, quiver.m_gridPos);
+        Assert.Equal(200, InQuiver(quiver, "Wood arrow"));
+        Assert.Equal(15, chest.GetInventory().CountItems("Wood arrow"));
+        UnityEngine.Object.Destroy(chest.gameObject);
     }
 
     // Drops the arrows at the player's feet and waits until they can be picked up.

@@ -234,8 +234,9 @@ internal static class InventoryGuiOnSelectedItemPatch
 			return true;
 		}
 
-		DummyItemDataThingy? thingy = DummyItemDataThingy.Get(item);
-		if (thingy == null)
+		DummyItemDataThingy? thingy = DummyItemDataThingy.Get(item, item.IsQuiverSlot());
+		// A drag out of this quiver's own inventory is left to the game.
+		if (thingy == null || __instance.m_dragInventory == thingy.Inventory)
 		{
 			return true;
 		}
@@ -244,14 +245,10 @@ internal static class InventoryGuiOnSelectedItemPatch
 		int amount = Mathf.Min(__instance.m_dragAmount, __instance.m_dragItem.m_stack);
 		if (thingy.Inventory.CanAddItem(__instance.m_dragItem, amount))
 		{
-			ItemDrop.ItemData? itemData = __instance.m_dragItem;
-			// A partial drag stores a clone with the dragged count. Dragging 20 of 50 stores a
-			// stack of 20.
-			if (amount < itemData.m_stack)
-			{
-				itemData = itemData.Clone();
-				itemData.m_stack = amount;
-			}
+			// The quiver stores a clone with the dragged count, so the dragged item keeps its count
+			// for the removal below. Dragging 20 of 50 stores a stack of 20.
+			ItemDrop.ItemData itemData = __instance.m_dragItem.Clone();
+			itemData.m_stack = amount;
 
 			thingy.Inventory.AddItem(itemData);
 			Functions.TrashItem(__instance, __instance.m_dragInventory, __instance.m_dragItem, amount);
@@ -263,7 +260,7 @@ internal static class InventoryGuiOnSelectedItemPatch
 		Player localPlayer = Player.m_localPlayer;
 		localPlayer.RemoveEquipAction(__instance.m_dragItem);
 		localPlayer.UnequipItem(__instance.m_dragItem);
-		thingy.Inventory.MoveItemToThis(localPlayer.GetInventory(), __instance.m_dragItem);
+		thingy.Inventory.MoveItemToThis(__instance.m_dragInventory, __instance.m_dragItem);
 		__instance.m_moveItemEffects.Create(__instance.transform.position, Quaternion.identity);
 		return false;
 	}
