@@ -178,14 +178,19 @@ namespace BowsBeforeHoes
 
       LoadAssets();
       _harmony.PatchAll(Assembly.GetExecutingAssembly());
-      EpicLootCompat.Init();
-      PatchXPortal();
 
       foreach (ConfigEntryBase entry in new ConfigEntryBase[] { configHotkeysModifier, configHotkeysScale, configHotkeysOffsetX, configHotkeysOffsetY })
         entry.SettingChanged += Functions.RecreateUI;
       foreach (ConfigEntryBase entry in new ConfigEntryBase[] { QuiverAttachPoint, QuiverPosition, QuiverRotation, QuiverScale })
         entry.SettingChanged += (_, _) => QuiverVisual.RebuildAll();
       SpawnArrowChance.SettingChanged += (_, _) => Functions.UpdateArrowChances();
+    }
+
+    /// <summary>Runs once every plug-in has woken, so the mods this one works with are loaded whatever their order.</summary>
+    public void Start()
+    {
+      EpicLootCompat.Init();
+      PatchXPortal();
     }
 
     private static Stream Resource(string name)

@@ -12,8 +12,8 @@ using UnityEngine;
 using Xunit;
 using static ItemDrop.ItemData.ItemType;
 
-// The run has no EpicLoot: a test loads the EpicLoot stand-in and starts the plug-in's EpicLoot part again, as when
-// BepInEx loads EpicLoot before the plug-in; disposing takes both back.
+// The run has no EpicLoot: a test loads the EpicLoot stand-in after the plug-in, as BepInEx orders them, and Unity
+// then starts the plug-in; disposing takes both back.
 public class EpicLootTests : IDisposable
 {
     private const string Hint = "\n<color=#ADD8E6><b>$KEY_Use</b> Sockets</color>";
@@ -47,7 +47,7 @@ public class EpicLootTests : IDisposable
     private static void LoadEpicLoot()
     {
         Chainloader.LoadPlugins(Path.Combine(AppContext.BaseDirectory, "EpicLoot.dll"));
-        EpicLootCompat.Init();
+        BowsBeforeHoesPlugin.Context.Start();
     }
 
     private static void Press(string button)

@@ -4,7 +4,6 @@ using BepInEx.Configuration;
 using BowsBeforeHoes;
 using BowsBeforeHoes.Extensions;
 using BowsBeforeHoes.QuiverDisplay;
-using HarmonyLib;
 using TMPro;
 using UnityEngine;
 using xPortal;
@@ -133,7 +132,7 @@ public class QuiverBarTests
         if (!Chainloader.PluginInfos.ContainsKey("xPortal"))
         {
             Chainloader.LoadPlugin(typeof(XPortalUI).Assembly);
-            AccessTools.Method(typeof(BowsBeforeHoesPlugin), "PatchXPortal").Invoke(BowsBeforeHoesPlugin.Context, null);
+            BowsBeforeHoesPlugin.Context.Start();
         }
         Archer.WearQuiver(player, "BBH_Leather_Quiver", 1, ("ArrowWood", 10));
         Assert.True(Shown);

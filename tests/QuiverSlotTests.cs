@@ -124,6 +124,8 @@ public class QuiverSlotTests
         Assert.Same(loaded, player.GetEquippedQuiver());
         Assert.True(loaded.m_equipped);
         Assert.True(player.IsItemEquiped(loaded));
+        Assert.Equal("BBH_Seeker_Quiver".GetStableHashCode(), WornModel(player));
+        Assert.True(Quiver.IsVisible);
         player.UnequipItem(loaded);
     }
 

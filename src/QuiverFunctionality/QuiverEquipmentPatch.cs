@@ -14,7 +14,12 @@ internal static class PlayerLoadPatch
     {
         // The quiver slot is rebuilt from m_equipped flags loaded from the save.
         foreach (var item in __instance.m_inventory.GetEquippedItems().Where(i => i.IsQuiverSlot()))
+        {
             __instance.SetQuiverSlot(item.GetQuiverSlotName(), item);
+            // The equipment was set up while the slot was still empty.
+            __instance.SetupEquipment();
+            if (__instance == Player.m_localPlayer) Functions.RecreateUI(null);
+        }
     }
 }
 
