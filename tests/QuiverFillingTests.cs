@@ -57,11 +57,17 @@ public class QuiverFillingTests : IDisposable
         Drop("ArrowBloodGold", 5);
         Assert.Equal(5, InQuiver(quiver, "Blood gold arrow"));
 
+        Bag.RemoveItem("Crystal", 30);
+        Give("ArrowWood", 100);
+        Drop("ArrowWood", 6);
+        Assert.Equal(6, InQuiver(quiver, "Wood arrow"));
+        Assert.Equal(100, InBag("Wood arrow"));
+
         Bag.RemoveItem("Crystal", 120);
         Give("ArrowWood", 10);
         Drop("ArrowWood", 5);
         Drop("ArrowFlint", 5);
-        Assert.Equal(15, InBag("Wood arrow"));
+        Assert.Equal(115, InBag("Wood arrow"));
         Assert.Equal(5, InQuiver(quiver, "Flint arrow"));
 
         AutofillQuiver.Value = Toggle.Off;

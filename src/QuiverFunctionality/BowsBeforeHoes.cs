@@ -129,8 +129,13 @@ internal static class QuiverAutoPickup
 		Inventory inventory = player.GetInventory();
 		string name = item.m_itemData.m_shared.m_name;
 
-		// Ammo already stacked in the main inventory with room there goes there as usual.
-		if (inventory.ContainsItemByName(name) && inventory.CanAddItem(item.m_itemData))
+		// Ammo already stacked in the main inventory with room there goes there as usual. The room
+		// is asked with the auto pickup widening off, so only the main inventory's own room counts.
+		bool autoPickup = CheckAutoPickupActive.Active;
+		CheckAutoPickupActive.Active = false;
+		bool room = inventory.CanAddItem(item.m_itemData);
+		CheckAutoPickupActive.Active = autoPickup;
+		if (inventory.ContainsItemByName(name) && room)
 		{
 			return true;
 		}
