@@ -1,4 +1,5 @@
 using BowsBeforeHoes;
+using BowsBeforeHoes.Util;
 using UnityEngine;
 using Xunit;
 using static Shooting;
@@ -28,6 +29,12 @@ public class ArrowRecoveryTests
         Assert.Equal("bow_projectile_flintarrow(Clone)", Loose(1.1f).name);
         Engine.Run(1f);
         Assert.Equal(1, Clear("ArrowFlint(Clone)"));
+
+        GameObject flint = ObjectDB.instance.GetItemPrefab("ArrowFlint");
+        GameObject lying = Object.Instantiate(flint);
+        Functions.UpdateArrowChances(true);
+        Assert.Same(flint, ProjectileOf("ArrowFlint").m_spawnOnHit);
+        Object.Destroy(lying);
 
         Chance = 0.8f;
         foreach (string arrow in new[] { "ArrowWood", "FrostfireArrow" })

@@ -56,6 +56,7 @@ public class QuiverBarTests
         Archer.Strip(player);
         GuiScaler.m_guiScale = 1.5f;
         Engine.Tick();
+        Assert.False(Shown);
         Assert.Same(Hud.instance.m_rootObject.transform, Quiver.HotkeysRect!.parent);
         Assert.Equal(new Vector2(232f, 90f), Quiver.HotkeysRect.sizeDelta);
 

@@ -233,6 +233,8 @@ public class Quiver
 		// 74 px per slot plus 10. With 3 slots the bar is 232 x 90.
 		Vector2 gridSize = new(74 * Util.Functions.GetInvWidthToUse() + 10, 90f);
 		HotkeysRect = CreateGameObject(ref HotkeysGrid, InventoryGui.instance, rootObject, BarName, gridSize);
+		// The new bar takes the state IsVisible tracks, so a later toggle to that state can be skipped.
+		HotkeysRect.gameObject.SetActive(IsVisible);
 	}
 
 	private static RectTransform CreateGameObject(ref InventoryGrid? grid, InventoryGui inventoryGui, GameObject parent, string name, Vector2 size)

@@ -255,11 +255,11 @@ public static class HumanoidEquipItemPatch
         BowsBeforeHoesPlugin.BowsBeforeHoesLogger.LogDebug("Quiver equipped");
         Transform newBackBone = Utils.FindChild(__instance.transform, BowsBeforeHoesPlugin.QuiverAttachPoint.Value.ToString());
 
-        // This can happen if a player logs in with a bag on already, backbone does not get populated in time
+        // This can happen if a player logs in with a bag on already, backbone does not get populated in time.
+        // A retry in the same frame can't find it, so the quiver is not attached.
         if (newBackBone == null)
         {
-            BowsBeforeHoesPlugin.BowsBeforeHoesLogger.LogWarning($"Backbone couldn't be found yet, going to reattach");
-            reattach = true;
+            BowsBeforeHoesPlugin.BowsBeforeHoesLogger.LogWarning($"Backbone couldn't be found yet, quiver not attached");
             return;
         }
 
@@ -396,13 +396,8 @@ static class HumanoidUnEquipItemQuiverSyncPatch
                                 $"Error while trying to send RPC_EquipQuiver: {ex}");
                         }
                     }
-                    else
+                    else if (item.m_dropPrefab != null)
                     {
-                        if (item.m_dropPrefab == null)
-                        {
-                            return;
-                        }
-
                         string data = QuiverSyncRPCs.SerializeQuiverData(new QuiverData
                         {
                             Size = SerializableVector3.FromVector3(BowsBeforeHoesPlugin.QuiverGo.transform.localScale),

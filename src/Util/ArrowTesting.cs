@@ -22,7 +22,7 @@ internal static class ArrowTesting
     if (!Logging) return;
 
     BowsBeforeHoesPlugin.BowsBeforeHoesLogger.LogInfo($"[ArrowTest] {message}");
-    if (owner == Player.m_localPlayer)
+    if (owner != null && owner == Player.m_localPlayer)
       Player.m_localPlayer.Message(MessageHud.MessageType.TopLeft, message);
   }
 

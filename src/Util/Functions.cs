@@ -342,7 +342,8 @@ namespace BowsBeforeHoes.Util
           bool isTwProjectile = IsTwProjectile(projectileComponent.gameObject);
           bool isExplosiveProjectile = IsExplosiveProjectile(projectileComponent.gameObject);
           
-          if (shouldUpdateGO)
+          // An item lying in the world has a valid ZNetView; only prefabs become the projectile's drop.
+          if (shouldUpdateGO && (itemDrop.m_nview == null || !itemDrop.m_nview.IsValid()))
           {
             UpdateProjectileSpawnOnHit(projectileComponent, itemDrop, isTwProjectile, isExplosiveProjectile);
           }
