@@ -110,7 +110,7 @@ namespace BowsBeforeHoes
     internal static ConfigEntry<float> configHotkeysScale = null!;
     internal static ConfigEntry<float> configHotkeysOffsetX = null!;
     internal static ConfigEntry<float> configHotkeysOffsetY = null!;
-    internal static ConfigEntry<Toggle> FuckMyQuiver = null!;
+    internal static ConfigEntry<Toggle> HideOwnQuiver = null!;
     internal static ConfigEntry<string> QuiverAttachPoint = null!;
     internal static ConfigEntry<Vector3> QuiverPosition = null!;
     internal static ConfigEntry<Vector3> QuiverRotation = null!;
@@ -159,7 +159,7 @@ namespace BowsBeforeHoes
         "Shifts the quiver hotkey bar from the bottom centre.");
       configHotkeysOffsetY = Config.Bind("5 - Quiver Hotkeys", "Hotkeys Offset Y", 150f,
         "Shifts the quiver hotkey bar from the bottom centre.");
-      FuckMyQuiver = Config.Bind("6 - Quiver Visual", "Hide Own Quiver", Toggle.Off,
+      HideOwnQuiver = Config.Bind("6 - Quiver Visual", "Hide Own Quiver", Toggle.Off,
         "Hides the local player's own worn quiver.");
       QuiverAttachPoint = Config.Bind("6 - Quiver Visual", "Quiver Attach Point", "Spine2",
         "The joint the worn quiver hangs from.");

@@ -48,22 +48,22 @@ static class ZNetSceneAwakePatch
     // Copies the Spinesnap bow's trigger, block, start, hold, hit and trail effects onto the mod's bows.
     static void BorrowBowEffects(ZNetScene scene)
     {
-        var src = scene.GetPrefab("BowSpineSnap")?.GetComponent<ItemDrop>();
+        var spineSnap = scene.GetPrefab("BowSpineSnap")?.GetComponent<ItemDrop>();
         // Without the Spinesnap prefab, the bows keep their own effects.
-        if (src is null) return;
-        var source = src.m_itemData.m_shared;
+        if (spineSnap is null) return;
+        var source = spineSnap.m_itemData.m_shared;
         foreach (var prefab in BowsBeforeHoesPlugin.BowList)
         {
             // Bow prefabs without an ItemDrop are skipped.
             if (prefab.GetComponent<ItemDrop>() is not { } item) continue;
-            var s = item.m_itemData.m_shared;
-            s.m_triggerEffect = source.m_triggerEffect;
-            s.m_blockEffect = source.m_blockEffect;
-            s.m_startEffect = source.m_startEffect;
-            s.m_holdStartEffect = source.m_holdStartEffect;
-            s.m_hitEffect = source.m_hitEffect;
-            s.m_hitTerrainEffect = source.m_hitTerrainEffect;
-            s.m_trailStartEffect = source.m_trailStartEffect;
+            var shared = item.m_itemData.m_shared;
+            shared.m_triggerEffect = source.m_triggerEffect;
+            shared.m_blockEffect = source.m_blockEffect;
+            shared.m_startEffect = source.m_startEffect;
+            shared.m_holdStartEffect = source.m_holdStartEffect;
+            shared.m_hitEffect = source.m_hitEffect;
+            shared.m_hitTerrainEffect = source.m_hitTerrainEffect;
+            shared.m_trailStartEffect = source.m_trailStartEffect;
         }
     }
 }

@@ -27,10 +27,10 @@ public class ShaderReplacer : MonoBehaviour
             foreach (var material in rendy.sharedMaterials)
             {
                 // Crystal renderers always get the creature shader.
-                string property = rendy.gameObject.name.Contains("Crystals") ? "Custom/Creature" : material.shader.name;
+                string shaderName = rendy.gameObject.name.Contains("Crystals") ? "Custom/Creature" : material.shader.name;
                 // Keeps the current shader when no replacement is found. Shared materials change
                 // for every renderer that uses them.
-                material.shader = PieceManager.MaterialReplacer.FindShader(property) ?? material.shader;
+                material.shader = PieceManager.MaterialReplacer.FindShader(shaderName) ?? material.shader;
             }
         }
     }

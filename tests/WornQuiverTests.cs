@@ -30,7 +30,7 @@ public class WornQuiverTests
         r.m_nview.GetZDO().SetOwner(2);
         return () =>
         {
-            foreach (ConfigEntryBase entry in new ConfigEntryBase[] { FuckMyQuiver, QuiverAttachPoint, QuiverPosition, QuiverArrowVisuals })
+            foreach (ConfigEntryBase entry in new ConfigEntryBase[] { HideOwnQuiver, QuiverAttachPoint, QuiverPosition, QuiverArrowVisuals })
                 entry.BoxedValue = entry.DefaultValue;
             Object.Destroy(r.gameObject);
             p.UnequipAllItems();
@@ -125,11 +125,11 @@ public class WornQuiverTests
         try
         {
             Show(remote, "BBH_Seeker_Quiver", 0);
-            FuckMyQuiver.Value = Toggle.On;
+            HideOwnQuiver.Value = Toggle.On;
             Engine.Tick();
             Assert.Null(Worn(player));
             Assert.NotNull(Worn(remote));
-            FuckMyQuiver.Value = Toggle.Off;
+            HideOwnQuiver.Value = Toggle.Off;
             Engine.Tick();
             Assert.NotNull(Worn(player));
 

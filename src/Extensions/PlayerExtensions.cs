@@ -60,18 +60,18 @@ namespace BowsBeforeHoes.Extensions
 
             // Using the equipped item toggles it off. Every bar item is cleared first, so at most
             // one stays equipped.
-            bool flag = !item.m_equipped;
+            bool equip = !item.m_equipped;
             foreach (ItemDrop.ItemData i in inventory.m_inventory.Where((ItemDrop.ItemData i) => i.m_equipped))
             {
                 i.m_equipped = false;
             }
 
-            item.m_equipped = flag;
+            item.m_equipped = equip;
             // The player's ammo slot is emptied unless the very item just equipped is already the
             // ammo.
             if (__instance.m_ammoItem != null)
             {
-                if (!flag || __instance.m_ammoItem != item)
+                if (!equip || __instance.m_ammoItem != item)
                 {
                     __instance.m_ammoItem.m_equipped = false;
                     __instance.m_ammoItem = null;

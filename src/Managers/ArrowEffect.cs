@@ -153,13 +153,13 @@ namespace BowsBeforeHoes.Managers
             GameObject spawned = SpecialArrows.Spawn(
                 SpecialArrows.GrapplePoint, owner, point - projectile.m_vel.normalized * 0.5f, transform.rotation);
 
-            GrapplingPoint point2 = spawned?.GetComponent<GrapplingPoint>();
-            if (point2 == null)
+            GrapplingPoint grapplingPoint = spawned?.GetComponent<GrapplingPoint>();
+            if (grapplingPoint == null)
                 return;
 
             // The point is checked after it spawns, so a refused one is destroyed through
             // ZNetScene to remove it from the network too.
-            if (!point2.CanAttach(Projectile.FindHitObject(collider)))
+            if (!grapplingPoint.CanAttach(Projectile.FindHitObject(collider)))
             {
                 ZNetScene.instance.Destroy(spawned);
                 ArrowTesting.Log(owner, "Grapple: that surface has a GrapplingBlocker");
@@ -167,7 +167,7 @@ namespace BowsBeforeHoes.Managers
             }
 
             // Activate is reached only when the surface passes every check above.
-            point2.Activate(owner);
+            grapplingPoint.Activate(owner);
             ArrowTesting.Log(owner, $"Grapple: hooked {Vector3.Distance(owner.transform.position, point):0} m out");
         }
     }

@@ -60,22 +60,22 @@ public class QuiverFiller : MonoBehaviour
   // Remembers the arrow's first mesh and renderer so the ammo's look can be swapped in and back.
   private void CacheArrow(Transform arrow)
   {
-    MeshFilter receiver = arrow.GetComponentInChildren<MeshFilter>(true);
-    MeshRenderer holder = arrow.GetComponentInChildren<MeshRenderer>(true);
+    MeshFilter meshFilter = arrow.GetComponentInChildren<MeshFilter>(true);
+    MeshRenderer meshRenderer = arrow.GetComponentInChildren<MeshRenderer>(true);
 
     // Arrows without both parts still follow the fill but never take on the ammo's look.
-    if (receiver == null || holder == null) return;
+    if (meshFilter == null || meshRenderer == null) return;
 
     mArrows.Add(new ArrowVis
     {
-      Filter = receiver,
-      Renderer = holder,
-      BaseMesh = receiver.sharedMesh,
-      BaseMaterials = holder.sharedMaterials,
-      BaseScale = receiver.transform.localScale,
-      BaseRotation = receiver.transform.localRotation,
-      BaseLength = LongestAxis(receiver.sharedMesh),
-      BaseGirth = Girth(receiver.sharedMesh)
+      Filter = meshFilter,
+      Renderer = meshRenderer,
+      BaseMesh = meshFilter.sharedMesh,
+      BaseMaterials = meshRenderer.sharedMaterials,
+      BaseScale = meshFilter.transform.localScale,
+      BaseRotation = meshFilter.transform.localRotation,
+      BaseLength = LongestAxis(meshFilter.sharedMesh),
+      BaseGirth = Girth(meshFilter.sharedMesh)
     });
   }
 
@@ -200,14 +200,14 @@ public class QuiverFiller : MonoBehaviour
       {
         arrow.Filter.sharedMesh = ammoMesh;
         arrow.Filter.transform.localRotation = arrow.BaseRotation * AlignLong(ammoMesh, arrow.BaseMesh);
-        float lengthRatio = LongestAxis(ammoMesh);
-        float girthRatio = Girth(ammoMesh);
-        float byLength = lengthRatio > 0f && arrow.BaseLength > 0f
-          ? arrow.BaseLength / lengthRatio
+        float ammoLength = LongestAxis(ammoMesh);
+        float ammoGirth = Girth(ammoMesh);
+        float byLength = ammoLength > 0f && arrow.BaseLength > 0f
+          ? arrow.BaseLength / ammoLength
           : 1f;
         // Without a usable girth on either side, the length fit decides alone.
-        float byGirth = girthRatio > 0f && arrow.BaseGirth > 0f
-          ? arrow.BaseGirth * GirthAllowance / girthRatio
+        float byGirth = ammoGirth > 0f && arrow.BaseGirth > 0f
+          ? arrow.BaseGirth * GirthAllowance / ammoGirth
           : byLength;
         // One uniform factor keeps the ammo's proportions, and the tighter of the two fits wins.
         // Base length 0.8 over ammo length 1.6 gives 0.5, and base girth 0.02 × 1.25 over 0.1

@@ -9,7 +9,7 @@ using Object = UnityEngine.Object;
 namespace BowsBeforeHoes.Managers;
 
 /// <summary>
-/// All the special-effect arrows. Each arrow's projectile gets an <see cref="ArrowShot"/>
+/// All the special-effect arrows. Each arrow's projectile gets an <see cref="ArrowEffect"/>
 /// subclass that does something extra on hit; the status effects and the effect prefabs
 /// those shots use are built and registered here.
 /// </summary>
@@ -131,11 +131,11 @@ internal static class SpecialArrows {
         var target = scene.GetPrefab("piece_ArcheryTarget")?.GetComponentInChildren<ArcheryTarget>(true);
         if (target is null)
             return;
-        foreach (var bow in Arrows.Values.Concat(DeepNorthArrows.All)) {
-            if (SpentOnHit.Contains(bow.name))
+        foreach (var arrow in Arrows.Values.Concat(DeepNorthArrows.All)) {
+            if (SpentOnHit.Contains(arrow.name))
                 continue;
 
-            ItemDrop item = bow.GetComponent<ItemDrop>();
+            ItemDrop item = arrow.GetComponent<ItemDrop>();
             // The containment check keeps repeated scene registrations from adding an arrow twice.
             if (item is not null && !target.m_returnAmmo.Contains(item))
                 target.m_returnAmmo.Add(item);
@@ -716,8 +716,8 @@ internal static class SpecialArrows {
         GameObject clone = Parking.Clone(original, name);
         // The whole GameObject holding each Demister is destroyed, including its children. The
         // clone is what the arrow fires from now on.
-        foreach (Demister flare in clone.GetComponentsInChildren<Demister>(true))
-            Object.DestroyImmediate(flare.gameObject);
+        foreach (Demister demister in clone.GetComponentsInChildren<Demister>(true))
+            Object.DestroyImmediate(demister.gameObject);
         shared.m_attack.m_attackProjectile = clone;
         Runtime.Add(clone);
     }

@@ -197,11 +197,11 @@ internal static class InventoryRemoveItemStringIntIntPatch
 
         // This runs before the original, so the inventory still holds its stacks. Example: 10
         // requested with 4 held means 6 are taken from the quiver, and vanilla then removes the 4.
-        int inventoryAmount = amount - __instance.m_inventory.Where(itemData => itemData.IsItemFitsFilter(name, itemQuality, worldLevelBased)).Sum(itemData => itemData.m_stack);
+        int quiverAmount = amount - __instance.m_inventory.Where(itemData => itemData.IsItemFitsFilter(name, itemQuality, worldLevelBased)).Sum(itemData => itemData.m_stack);
         // If the inventory alone covers the amount, the quiver is left untouched.
-        if (inventoryAmount <= 0) return;
+        if (quiverAmount <= 0) return;
 
-        quiver.RemoveItem(name, inventoryAmount, itemQuality, worldLevelBased);
-        BowsBeforeHoesPlugin.BowsBeforeHoesLogger.LogDebug($"Removed {inventoryAmount} {name} from quiver");
+        quiver.RemoveItem(name, quiverAmount, itemQuality, worldLevelBased);
+        BowsBeforeHoesPlugin.BowsBeforeHoesLogger.LogDebug($"Removed {quiverAmount} {name} from quiver");
     }
 }

@@ -64,7 +64,7 @@ namespace BowsBeforeHoes.QuiverFunctionality
       Character? best = null;
       // Smallest angle in degrees found so far. It starts at the cone, so only characters inside
       // it can win.
-      float bestDot = m_cone;
+      float bestAngle = m_cone;
       Vector3 from = transform.position;
       foreach (Character character in Character.GetAllCharacters())
       {
@@ -75,9 +75,9 @@ namespace BowsBeforeHoes.QuiverFunctionality
         // Measured from the current velocity, so the cone follows the projectile as it turns. Ties
         // keep the first character found.
         float angle = Vector3.Angle(projectile.m_vel, direction);
-        if (angle < bestDot)
+        if (angle < bestAngle)
         {
-          bestDot = angle;
+          bestAngle = angle;
           best = character;
         }
       }
@@ -129,9 +129,9 @@ namespace BowsBeforeHoes.QuiverFunctionality
 
       // Give every quiver and bow one icon per style, tinted from its plain icon. Done once at load,
       // before any inventory draws them.
-      foreach (GameObject arrow in BowsBeforeHoesPlugin.QuiverList.Concat(BowsBeforeHoesPlugin.BowList))
+      foreach (GameObject item in BowsBeforeHoesPlugin.QuiverList.Concat(BowsBeforeHoesPlugin.BowList))
       {
-        ItemDrop.ItemData.SharedData shared = arrow.GetComponent<ItemDrop>().m_itemData.m_shared;
+        ItemDrop.ItemData.SharedData shared = item.GetComponent<ItemDrop>().m_itemData.m_shared;
         // Skips items that already have one icon per style, or that have no plain icon to tint.
         if (shared.m_icons.Length != Names.Length && shared.m_icons.Length != 0 && shared.m_icons[0] != null)
         {

@@ -110,17 +110,17 @@ public class QuiverVisual : MonoBehaviour
         int ammo = this.m_quiverAmmo;
         int style = this.m_quiverStyle;
         // ZDO values take precedence over the local fields.
-        ZDO nview = this.m_nview != null ? this.m_nview.GetZDO() : null;
-        if (nview != null)
+        ZDO zdo = this.m_nview != null ? this.m_nview.GetZDO() : null;
+        if (zdo != null)
         {
-            itemHash = nview.GetInt(QuiverVisual.ZdoQuiverItem);
-            fill = nview.GetInt(QuiverVisual.ZdoQuiverFill);
-            ammo = nview.GetInt(QuiverVisual.ZdoQuiverAmmo);
-            style = nview.GetInt(QuiverVisual.ZdoQuiverStyle);
+            itemHash = zdo.GetInt(QuiverVisual.ZdoQuiverItem);
+            fill = zdo.GetInt(QuiverVisual.ZdoQuiverFill);
+            ammo = zdo.GetInt(QuiverVisual.ZdoQuiverAmmo);
+            style = zdo.GetInt(QuiverVisual.ZdoQuiverStyle);
         }
 
         // the local player can hide their own worn quiver
-        if (BowsBeforeHoesPlugin.FuckMyQuiver.Value == BowsBeforeHoesPlugin.Toggle.On
+        if (BowsBeforeHoesPlugin.HideOwnQuiver.Value == BowsBeforeHoesPlugin.Toggle.On
             && m_visEquipment.GetComponent<Player>() == Player.m_localPlayer)
             itemHash = 0;
 

@@ -277,7 +277,7 @@ public static class HumanoidEquipItemPatch
             QuiverDisplay.Quiver.ToggleQuiverVisUI(false);
         }
 
-        if (BowsBeforeHoesPlugin.FuckMyQuiver.Value == BowsBeforeHoesPlugin.Toggle.On) return;
+        if (BowsBeforeHoesPlugin.HideOwnQuiver.Value == BowsBeforeHoesPlugin.Toggle.On) return;
 
         BowsBeforeHoesPlugin.QuiverGo = Object.Instantiate(ZNetScene.instance.GetPrefab($"{item?.m_dropPrefab.gameObject.name}ViewOnly"), newBackBone.position, newBackBone.rotation, newBackBone);
         BowsBeforeHoesPlugin.BowsBeforeHoesLogger.LogDebug($"Quiver GO  {item?.m_dropPrefab.gameObject.name}ViewOnly created");

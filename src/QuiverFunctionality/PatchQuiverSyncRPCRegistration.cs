@@ -5,7 +5,7 @@ namespace BowsBeforeHoes.QuiverFunctionality;
 
 // Register the quiver sync RPCs on clients
 [HarmonyPatch(typeof(ZNet), "Awake")]
-public static class PatchWayshrineRPCRegistration
+public static class PatchQuiverSyncRPCRegistration
 {
     private static void Postfix(ZNet __instance)
     {
