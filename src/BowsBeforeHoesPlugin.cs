@@ -215,7 +215,7 @@ namespace BowsBeforeHoes
         else if (item.name != EitrBow.ArrowName) SpecialArrows.Attach(item);
       }
       EitrBow.Setup(Item(EitrBow.BowName), Item(EitrBow.ArrowName));
-      EitrBow.Ghost(Item("BBH_Eitr_Quiver"));
+      EitrBow.Ghost(Item(QuiverPerks.Eitr));
 
       using var reader = new StreamReader(Resource("English.json"));
       foreach (KeyValuePair<string, string> word in System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, string>>(reader.ReadToEnd())!)

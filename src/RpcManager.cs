@@ -16,7 +16,7 @@ static public class RegisterAndCheckVersion
 
         BowsBeforeHoesPlugin.BowsBeforeHoesLogger.LogInfo("Invoking version check");
         ZPackage package = new();
-        package.Write("2.0.2");
+        package.Write(BowsBeforeHoesPlugin.ModVersion);
         peer.m_rpc.Invoke("BowsBeforeHoes_VersionCheck", package);
     }
 }
@@ -58,13 +58,13 @@ public static class RpcHandlers
     public static void RPC_BowsBeforeHoes_Version(ZRpc rpc, ZPackage pkg)
     {
         string? version = pkg.ReadString();
-        BowsBeforeHoesPlugin.BowsBeforeHoesLogger.LogInfo($"Version check, local: 2.0.2 remote: {version}");
+        BowsBeforeHoesPlugin.BowsBeforeHoesLogger.LogInfo($"Version check, local: {BowsBeforeHoesPlugin.ModVersion} remote: {version}");
         // The versions must be exactly equal as strings. A null or different remote version counts
         // as a mismatch.
-        if (version != "2.0.2")
+        if (version != BowsBeforeHoesPlugin.ModVersion)
         {
             // ShowConnectionError appends this text to the connection-failed panel.
-            BowsBeforeHoesPlugin.ConnectionError = $"BowsBeforeHoes Installed: 2.0.2\n Needed: {version}";
+            BowsBeforeHoesPlugin.ConnectionError = $"BowsBeforeHoes Installed: {BowsBeforeHoesPlugin.ModVersion}\n Needed: {version}";
             // On a client a mismatch only records the message. Only the server sends the error
             // back.
             if (ZNet.instance.IsServer()) // Server with mismatched version

@@ -185,7 +185,7 @@ internal static class AttackStartDrawGatePatch
       player.Message(MessageHud.MessageType.Center, "$msg_bbh_eitrbow_noeitr");
       __result = false;
     }
-    else if (ammo?.m_dropPrefab != null && ammo.m_dropPrefab.name == "BulwarkArrow"
+    else if (ammo?.m_dropPrefab != null && ammo.m_dropPrefab.name == SpecialArrows.Bulwark
             && player.GetSEMan().HaveStatusEffect(SpecialArrows.BulwarkSpentHash))
     {
       player.Message(MessageHud.MessageType.Center, "$msg_bbh_bulwark_recharging");

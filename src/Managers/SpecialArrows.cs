@@ -282,8 +282,7 @@ internal static class SpecialArrows {
             Named(rimeward, RimewardSE, "se_bbh_rimeward", Icon(Rimeward) ?? frost.m_icon, 60f);
             rimeward.m_ttlPerItemLevel = 0f;
             Effects.Add(rimeward);
-            // This lasts 60 seconds, the same value as RimewardCooldown.
-            Effects.Add(Spent(RimewardSpentSE, "se_bbh_rimeward_spent", rimeward.m_icon, 60f));
+            Effects.Add(Spent(RimewardSpentSE, "se_bbh_rimeward_spent", rimeward.m_icon, RimewardCooldown));
         }
         if (!Built(MendingSE)) {
             SE_Mending mending = Named(ScriptableObject.CreateInstance<SE_Mending>(), MendingSE, "se_bbh_mending", Icon(Mending), 4f);
@@ -295,7 +294,7 @@ internal static class SpecialArrows {
             Effects.Add(Spent(MendingSpentSE, "se_bbh_mending_spent", mending.m_icon, MendingCooldown));
         }
         if (!Built(BulwarkSpentSE))
-            Effects.Add(Spent(BulwarkSpentSE, "se_bbh_bulwark_spent", Icon(Bulwark), 60f));
+            Effects.Add(Spent(BulwarkSpentSE, "se_bbh_bulwark_spent", Icon(Bulwark), BulwarkCooldown));
         if (!Built(PinnedSE)) {
             SE_Pinned pinned = Named(ScriptableObject.CreateInstance<SE_Pinned>(), PinnedSE, "se_bbh_pinned", Icon(Pinning), 3f);
             pinned.m_speedModifier = -0.75f;
@@ -648,7 +647,7 @@ internal static class SpecialArrows {
 
     /// <summary>The arrows that are used up when they hit.</summary>
     internal static readonly HashSet<string> SpentOnHit = new() {
-        Signal, Snare, Mending, Aegis, Rift, Bulwark, Rimeward, Sapper, Tar, Grapple, Spirit, "EitrArrow"
+        Signal, Snare, Mending, Aegis, Rift, Bulwark, Rimeward, Sapper, Tar, Grapple, Spirit, EitrBow.ArrowName
     };
     private static readonly Dictionary<string, GameObject> Arrows = new();
 
@@ -663,10 +662,7 @@ internal static class SpecialArrows {
     internal static readonly int RimewardHash = RimewardSE.GetStableHashCode();
     internal static readonly int RimewardSpentHash = RimewardSpentSE.GetStableHashCode();
     internal static readonly int BulwarkSpentHash = BulwarkSpentSE.GetStableHashCode();
-    /// <summary>
-    /// This is the same string as PoiseSE.
-    /// </summary>
-    internal static readonly int PoiseHash = "SE_BBH_Poise".GetStableHashCode();
+    internal static readonly int PoiseHash = PoiseSE.GetStableHashCode();
     internal static readonly int HarpoonedHash = "Harpooned".GetStableHashCode();
 
     /// <summary>

@@ -116,7 +116,7 @@ internal static class QuiverContainerGui
     /// The use key on a quiver in the inventory, or the configured gamepad binding, opens it as a container.
     /// </summary>
     [HarmonyPatch(typeof(InventoryGui), nameof(InventoryGui.Update))]
-    [HarmonyBefore("randyknapp.mods.epicloot")]
+    [HarmonyBefore(EpicLootCompat.Guid)]
     [HarmonyPriority(Priority.First)]
     private static class OpenFromUseKey
     {

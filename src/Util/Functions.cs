@@ -418,7 +418,7 @@ namespace BowsBeforeHoes.Util
     /// </summary>
     public static int GetInvWidthToUse()
     {
-      int invWidthToUse = 3;
+      int invWidthToUse = Quiver.DefaultSlotCount;
       Player player = Player.m_localPlayer;
       if (player != null)
       {
