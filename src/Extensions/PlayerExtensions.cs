@@ -13,10 +13,7 @@ namespace BowsBeforeHoes.Extensions
         {
             // Null when no quiver is equipped or the quiver has no bar inventory.
             ItemDrop.ItemData equippedQuiver = Functions.GetEquippedQuiver(__instance);
-            DummyItemDataThingy thing = DummyItemDataThingy.Get(equippedQuiver);
-
-
-            return thing?.Inventory;
+            return DummyItemDataThingy.Get(equippedQuiver)?.Inventory;
         }
 
         [CanBeNull]

@@ -342,7 +342,7 @@ namespace BowsBeforeHoes.Managers
                 return Fizzle(owner, "$msg_noteleport", "carrying something portals won't take");
 
             if (owner.IsEncumbered())
-                return Fizzle(owner, "$msg_bbh_rift_encumbered", $"encumbered");
+                return Fizzle(owner, "$msg_bbh_rift_encumbered", "encumbered");
 
             if (!owner.HaveEitr(EitrCost))
             {

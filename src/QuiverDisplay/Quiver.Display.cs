@@ -267,7 +267,7 @@ public class Quiver
 		grid.m_elementSpace = inventoryGui.m_playerGrid.m_elementSpace;
 		grid.ResetView();
 		grid.m_onSelected = OnSelected(inventoryGui);
-		grid.m_onRightClick = (Action<InventoryGrid, ItemDrop.ItemData, Vector2i>)OnRightClicked;
+		grid.m_onRightClick = OnRightClicked;
 		// Enable drag & drop onto this grid
 		grid.CanDropDragOntoItem = _ => true;
 		grid.m_uiGroup = grid.gameObject.AddComponent<UIGroupHandler>();

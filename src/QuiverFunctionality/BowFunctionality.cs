@@ -61,8 +61,7 @@ namespace BowsBeforeHoes.QuiverFunctionality
       // The zoom block suppression below is skipped.
       if (attackHold)
       {
-        BepInEx.Configuration.KeyboardShortcut bowDrawCancelKey = BowsBeforeHoesPlugin.BowDrawCancelKey.Value;
-        blockHold = Input.GetKey(bowDrawCancelKey.MainKey);
+        blockHold = Input.GetKey(BowsBeforeHoesPlugin.BowDrawCancelKey.Value.MainKey);
         return;
       }
 
@@ -106,7 +105,7 @@ namespace BowsBeforeHoes.QuiverFunctionality
 
       if (BowsBeforeHoesPlugin.ConfigBowZoomEnabled.Value == BowsBeforeHoesPlugin.Toggle.Off) return;
       // No zoom until the base FOV has been captured.
-      if (BowsBeforeHoesPlugin.BaseFov == 0d) return;
+      if (BowsBeforeHoesPlugin.BaseFov == 0f) return;
 
       ItemDrop.ItemData? currentWeapon = player.GetCurrentWeapon();
       if (currentWeapon == null || currentWeapon.m_shared.m_itemType != ItemDrop.ItemData.ItemType.Bow)

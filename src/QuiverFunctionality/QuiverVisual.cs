@@ -40,7 +40,7 @@ public class QuiverVisual : MonoBehaviour
     private void Awake()
     {
         this.m_visEquipment = GetComponent<VisEquipment>();
-        this.m_nview = ((UnityEngine.Object)this.m_visEquipment.m_nViewOverride != (UnityEngine.Object)null ? this.m_visEquipment.m_nViewOverride : GetComponent<ZNetView>());
+        this.m_nview = this.m_visEquipment.m_nViewOverride != null ? this.m_visEquipment.m_nViewOverride : GetComponent<ZNetView>();
         // Runs every second, starting one second after Awake.
         InvokeRepeating(nameof(PushFill), 1f, 1f);
     }
@@ -178,7 +178,7 @@ public class QuiverVisual : MonoBehaviour
         var source = prefab != null ? prefab.transform.Find("attach") : null;
         if (source == null) return null;
 
-        var joint = Utils.FindChild(this.transform, BowsBeforeHoesPlugin.QuiverAttachPoint.Value.ToString());
+        var joint = Utils.FindChild(this.transform, BowsBeforeHoesPlugin.QuiverAttachPoint.Value);
         if (joint == null)
         {
             BowsBeforeHoesPlugin.BowsBeforeHoesLogger.LogWarning($"Missing joint {BowsBeforeHoesPlugin.QuiverAttachPoint.Value} on {name}");
