@@ -173,7 +173,7 @@ namespace BowsBeforeHoes
         "Arrows in the worn quiver keep the mod's look, take the ammo's material, or its mesh and material.");
       SpawnArrowChance = Config.Bind("7 - Arrows", "Spawn Arrow Chance", 0.5f,
         "The chance that an arrow drops where it hits.");
-      LogArrowEffects = Config.Bind("7 - Arrows", "Log Arrow Effects", Toggle.Off,
+      LogArrowEffects = Config.Bind("7 - Arrows", "Log Special Arrow Effects", Toggle.Off,
         "Logs what each special arrow does.");
 
       LoadAssets();
