@@ -253,7 +253,7 @@ public static class HumanoidEquipItemPatch
     private static void HandleQuiverAttachment(Humanoid __instance, ItemDrop.ItemData? item, string customSlotName, ref bool reattach)
     {
         BowsBeforeHoesPlugin.BowsBeforeHoesLogger.LogDebug("Quiver equipped");
-        Transform newBackBone = Utils.FindChild(__instance.transform, BowsBeforeHoesPlugin.QuiverAttachPoint.Value.ToString());
+        Transform newBackBone = Utils.FindChild(__instance.transform, BowsBeforeHoesPlugin.QuiverAttachPoint.Value);
 
         // This can happen if a player logs in with a bag on already, backbone does not get populated in time.
         // A retry in the same frame can't find it, so the quiver is not attached.
